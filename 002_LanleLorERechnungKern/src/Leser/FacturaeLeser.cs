@@ -853,7 +853,7 @@ public static partial class FacturaeLeser
             // Tragen alle Positionen denselben Bezug, gilt er für die Rechnung; sonst steht er an der Position.
             foreach ((string art, string anzeige, string? kopf) in Bezugsarten)
             {
-                List<(Position P, Bezug B)> treffer = merk.Where(b => b.Bezug.Art == art).ToList();
+                List<(Position Position, Bezug Bezug)> treffer = merk.Where(b => b.Bezug.Art == art).ToList();
                 if (treffer.Count == 0) continue;
 
                 // A reference moves to the invoice only if every position carries it, all values
@@ -1163,12 +1163,12 @@ public static partial class FacturaeLeser
                     string e = Path.GetExtension(name);
                     // The MIME type comes from each archive entry's extension, and every entry
                     // gets the attachment's description.
-                    _re.Anhaenge.Add(new Anhang(name, FacturaeCodes.MimeTyp(e), dateiname, bytes));
+                    _re.Anhaenge.Add(new Anhang(name, FacturaeCodes.MimeTyp(e), dateiname, bytes, null));
                 }
                 return;
             }
 
-            _re.Anhaenge.Add(new Anhang($"Anlage {n}{endung}", FacturaeCodes.MimeTyp(mime), dateiname, roh));
+            _re.Anhaenge.Add(new Anhang($"Anlage {n}{endung}", FacturaeCodes.MimeTyp(mime), dateiname, roh, null));
         }
 
         private List<(string Name, byte[] Daten)> Entpacken(byte[] zip)

@@ -6,10 +6,10 @@ namespace LanleLor.ERechnung.Kern.Modell;
 /// </summary>
 public sealed record Anhang(
     string Dateiname,
-    string MimeTyp,
-    string Beschreibung,
+    string? MimeTyp,
+    string? Beschreibung,
     byte[] Inhalt,
-    string ExterneUri)
+    string? ExterneUri)
 {
     /// <summary>
     /// BT-122 — die Kennung der belegenden Unterlage.
