@@ -61,4 +61,18 @@ public class CiiTests
         // The unread line amount counts as 0, so the line total no longer adds up.
         Assert.Contains(unlesbar.Hinweise, h => h.Art == HinweisArt.Warnung && h.Text.Contains("BT-106"));
     }
+
+    [Theory]
+    [InlineData("<ram:AllowanceTotalAmount>20.00", "<ram:AllowanceTotalAmount>10.00", "der Nettobetrag (BT-109)")]
+    [InlineData("EUR\">33.90", "EUR\">40.00", "der Bruttobetrag (BT-112)")]
+    [InlineData("<ram:TaxBasisTotalAmount>210.00", "<ram:TaxBasisTotalAmount>210.01", null)]
+    public void JedeSummenregelWirdMitEinemCentToleranzGeprueft(string alt, string neu, string? summe)
+    {
+        var g = Assert.Single(RechnungLaden.LadeAlleText(Beispiel.Text("zugferd-cii.xml").Replace(alt, neu)));
+
+        if (summe is null)
+            Assert.Empty(g.Hinweise);
+        else
+            Assert.Contains(summe, Assert.Single(g.Hinweise).Text);
+    }
 }
