@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using LanleLor.ERechnung.Kern;
 
 namespace LanleLor.ERechnung.Viewer;
 
@@ -23,8 +24,7 @@ internal static class Anhaenge
     /// <summary>Der Name ohne Ordneranteile und ohne Zeichen, die Windows in Dateinamen verbietet; nie leer.</summary>
     public static string SichererName(string name)
     {
-        var letzter = name.Split('/', '\\').Last();
-        var sauber = new string(letzter.Select(c => c < ' ' || "<>:\"|?*".Contains(c) ? '_' : c).ToArray()).Trim(' ', '.');
+        var sauber = Dateinamen.OhneVerboteneZeichen(name.Split('/', '\\').Last()).Trim(' ', '.');
         return sauber.Length == 0 ? "Anhang" : sauber;
     }
 

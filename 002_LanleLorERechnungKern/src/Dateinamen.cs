@@ -16,8 +16,10 @@ public static class Dateinamen
         var art = r.IstGutschrift ? "Gutschrift" : "Rechnung";
         if (string.IsNullOrWhiteSpace(r.Nummer))
             return art;
-        // Windows forbids these characters and control characters in file names.
-        var nummer = new string(r.Nummer.Trim().Select(c => c < ' ' || "<>:\"/\\|?*".Contains(c) ? '_' : c).ToArray());
-        return art + " " + nummer;
+        return art + " " + OhneVerboteneZeichen(r.Nummer.Trim());
     }
+
+    /// <summary>Der Name mit „_“ anstelle der Steuerzeichen und der Zeichen, die Windows in Dateinamen verbietet.</summary>
+    public static string OhneVerboteneZeichen(string name) =>
+        new(name.Select(c => c < ' ' || "<>:\"/\\|?*".Contains(c) ? '_' : c).ToArray());
 }
