@@ -1,5 +1,6 @@
 using System.Text;
 using LanleLor.ERechnung.Kern;
+using LanleLor.ERechnung.Kern.Html;
 using LanleLor.ERechnung.Kern.Laden;
 
 namespace LanleLor.ERechnung.Tests;
@@ -35,6 +36,16 @@ public class CiiTests
         foreach (var text in new[] { "Bürobedarf Krämer KG", "Kanzlei Vogt", "Druckerpapier A4", "Treuerabatt",
                      "30,40&nbsp;€", "243,90&nbsp;€", "DE02 1203 0000 0000 2020 51", "02.06.2025", "lieferschein.txt" })
             Assert.Contains(text, html);
+    }
+
+    [Fact]
+    public void ZuschlagOhneTextZeigtDenNamenSeinesCodes()
+    {
+        var g = Assert.Single(RechnungLaden.LadeAlleText(Beispiel.Text("zugferd-cii.xml")
+            .Replace("<udt:Indicator>false</udt:Indicator>", "<udt:Indicator>true</udt:Indicator>")
+            .Replace("<ram:Reason>Treuerabatt</ram:Reason>", "<ram:ReasonCode>AAF</ram:ReasonCode>")));
+
+        Assert.Contains("<td>Zuschlag</td><td>Außerhalb der Betriebsstätte</td>", HtmlAnsicht.Erzeuge(g));
     }
 
     [Fact]

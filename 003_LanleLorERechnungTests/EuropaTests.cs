@@ -1,4 +1,5 @@
 using LanleLor.ERechnung.Kern.Html;
+using LanleLor.ERechnung.Kern.Laden;
 
 namespace LanleLor.ERechnung.Tests;
 
@@ -58,6 +59,25 @@ public class EuropaTests
         Assert.Equal((605m, 75m, 530m), (alle[1].Rechnung.Summen.Brutto, alle[1].Rechnung.Summen.Einbehalt, alle[1].Rechnung.Summen.Zahlbetrag));
         Assert.All(alle, g => Assert.Empty(g.Hinweise));
         Assert.Contains("Einbehalt / Abzug", HtmlAnsicht.Erzeuge(alle[0]));
+    }
+
+    [Fact]
+    public void FacturaeAbtretungNenntKontoUndReferenzDesZessionars()
+    {
+        var xml = Beispiel.Text("facturae-stapel.xml")
+            .Replace("</Batch>", "</Batch><FactoringAssignmentData><Assignee><TaxIdentification><PersonTypeCode>J</PersonTypeCode>"
+                + "<ResidenceTypeCode>R</ResidenceTypeCode><TaxIdentificationNumber>A87654321</TaxIdentificationNumber></TaxIdentification>"
+                + "<LegalEntity><CorporateName>Factoring Levante S.A.</CorporateName></LegalEntity></Assignee><PaymentDetails><Installment>"
+                + "<InstallmentDueDate>2025-03-12</InstallmentDueDate><InstallmentAmount>1060.00</InstallmentAmount><PaymentMeans>04</PaymentMeans>"
+                + "<AccountToBeCredited><IBAN>ES7921000813610123456789</IBAN></AccountToBeCredited>"
+                + "<PaymentReconciliationReference>FL-2025-15</PaymentReconciliationReference></Installment></PaymentDetails></FactoringAssignmentData>")
+            .Replace("</AccountToBeCredited></Installment>", "</AccountToBeCredited><PaymentReconciliationReference>A-15</PaymentReconciliationReference></Installment>");
+
+        var r = RechnungLaden.LadeAlleText(xml)[0].Rechnung;
+
+        Assert.Equal("Factoring Levante S.A.", r.Zahlungsempfaenger!.Name);
+        Assert.Equal("ES7921000813610123456789", Assert.Single(r.Zahlung.Konten).Iban);
+        Assert.Equal("FL-2025-15", r.Zahlung.Verwendungszweck);
     }
 
     [Fact]

@@ -681,10 +681,12 @@ public static partial class HtmlAnsicht
         // days and disappears from the terms.
         var uebrig = SkontoZeile().Replace(bedingungen, m => {
             // Fields are split on "#", then on the first "=" only. Keys are trimmed and
-            // upper-cased, so "tage" matches. Parts without "=" are ignored.
+            // upper-cased, so "tage" matches. Parts without "=" are ignored; of a repeated key
+            // the first wins.
             var felder = m.Groups["felder"].Value.Split('#', StringSplitOptions.RemoveEmptyEntries)
                           .Select(f => f.Split('=', 2))
                           .Where(f => f.Length == 2)
+                          .DistinctBy(f => f[0].Trim().ToUpperInvariant())
                           .ToDictionary(f => f[0].Trim().ToUpperInvariant(), f => f[1].Trim());
 
             // Both TAGE and PROZENT must be present, and PROZENT must parse with the invariant

@@ -196,7 +196,7 @@ public static partial class FacturaeLeser
             Summen(_z.Element(inv, "InvoiceTotals"), ausgang, einbehalt);
             Zahlung(inv);
             Zusatzdaten(_z.Element(inv, "AdditionalData"));
-            Abtretung(_z.Element(inv, "FactoringAssignmentData"));
+            Abtretung(_z.Element(kopf, "FactoringAssignmentData"));
             Stellen();
 
             foreach (XElement e in _z.Elemente(inv, "Extensions")) _z.Markiere(e, true);
@@ -1009,6 +1009,7 @@ public static partial class FacturaeLeser
             DateOnly? frueheste = null;
             int n = 0;
             HashSet<string> arten = [];
+            string? zweck = null;
             foreach (XElement raten in plan)
             {
                 n++;
@@ -1023,9 +1024,9 @@ public static partial class FacturaeLeser
                 // code, the invoice keeps no payment means even when later installments have one.
                 if (n == 1 && code is not null) { _re.Zahlung.ArtCode = grupp; _re.Zahlung.ArtText = text; }
                 if (code is not null) arten.Add(text);
-                // The first reconciliation reference found is kept. Later installments do not
-                // overwrite it.
-                _re.Zahlung.Verwendungszweck ??= _z.Text(raten, "PaymentReconciliationReference");
+                // The first reconciliation reference of this plan is kept. Later installments do
+                // not overwrite it.
+                zweck ??= _z.Text(raten, "PaymentReconciliationReference");
 
                 string plan1 = $"{n}. {(faellig is null ? "ohne Fälligkeit" : "fällig am " + Format.Datum(faellig.Value))}";
                 if (betrag is not null) plan1 += ": " + B(betrag.Value);
@@ -1041,6 +1042,8 @@ public static partial class FacturaeLeser
                 _z.Markiere(_z.Element(raten, "RegulatoryReportingData"), true);
             }
             _re.Faelligkeit = frueheste;
+            // A plan without any reference keeps the one read before (the invoice's own).
+            _re.Zahlung.Verwendungszweck = zweck ?? _re.Zahlung.Verwendungszweck;
 
             List<string> zeilen = new();
             // The numbered plan is listed only for more than one installment. A single installment
