@@ -7,7 +7,7 @@ using LanleLor.ERechnung.Kern.Laden;
 
 namespace LanleLor.ERechnung.Tests;
 
-/// <summary>Signierte FatturaPA-Dateien (.p7m).</summary>
+/// <summary>Signierte Dateien (.p7m): FatturaPA und PDF.</summary>
 public class SignaturTests
 {
     private static byte[] Signiere(byte[] inhalt, bool abgesetzt = false)
@@ -35,6 +35,18 @@ public class SignaturTests
             Assert.Equal(HinweisArt.Info, hinweis.Art);
             Assert.Contains("Die Signatur passt zum Inhalt. Unterzeichner: Società Agricola Più Sole.", hinweis.Text);
         }
+    }
+
+    [Fact]
+    public void SigniertesPdfBehaeltDasPdfFuerDasOriginal()
+    {
+        var pdf = PdfBau.Mit(("factur-x.xml", Beispiel.Bytes("zugferd-cii.xml")));
+
+        var g = Assert.Single(RechnungLaden.LadeAlle(Signiere(pdf)));
+
+        Assert.Equal(("ZF-7781", true), (g.Rechnung.Nummer, g.Quelle.AusPdf));
+        Assert.Equal(pdf, g.Quelle.PdfDaten);
+        Assert.Contains("Die Signatur passt zum Inhalt.", Assert.Single(g.Hinweise).Text);
     }
 
     [Fact]

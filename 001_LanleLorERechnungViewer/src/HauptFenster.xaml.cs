@@ -387,9 +387,9 @@ public partial class HauptFenster : Window
             }
             else
             {
-                // For any other extension, the file is reread and passed to Anhaenge.Oeffnen under
-                // its base name with ".pdf".
-                Anhaenge.Oeffnen(Path.GetFileNameWithoutExtension(_dateiPfad) + ".pdf", File.ReadAllBytes(_dateiPfad));
+                // For any other extension (a signed .p7m, say), the PDF as loaded is passed to
+                // Anhaenge.Oeffnen under the file's base name with ".pdf".
+                Anhaenge.Oeffnen(Path.GetFileNameWithoutExtension(_dateiPfad) + ".pdf", _rechnung?.Quelle.PdfDaten ?? File.ReadAllBytes(_dateiPfad));
             }
         }
         catch (Exception x)

@@ -39,13 +39,13 @@ public static class RechnungLaden
         if (daten.Length == 0)
             throw new LadeFehler("Die Datei ist leer.");
 
-        // PDF comes first, then signed containers; Entpacke is handed Erkenne so the unwrapped
-        // content passes through the same detection.
-        if (IstPdf(daten))
-            return AusPdf(daten);
-
+        // Signed containers come first, since a signed PDF shows "%PDF-" early in its bytes too;
+        // Entpacke is handed Erkenne so the unwrapped content passes through the same detection.
         if (SignierteDatei.IstSigniert(daten))
             return SignierteDatei.Entpacke(daten, Erkenne);
+
+        if (IstPdf(daten))
+            return AusPdf(daten);
 
         if (!SiehtNachXmlAus(daten))
             throw new LadeFehler(MeldungUnbekannteDatei);
@@ -124,7 +124,7 @@ public static class RechnungLaden
             var weitere = inhalt.WeitereDateien
                 .Concat(inhalt.XmlKandidaten.Where(k => k != kandidat))
                 .Select(PdfXmlExtraktion.AlsAnhang).ToList();
-            return Quelle(dok, kandidat.Inhalt, format.Value, true, kandidat.Name, weitere);
+            return Quelle(dok, kandidat.Inhalt, format.Value, true, kandidat.Name, weitere) with { PdfDaten = pdf };
         }
 
         // Message precedence: outdated ZUGFeRD 1.0 before a damaged embedded XML, before a PDF

@@ -24,6 +24,9 @@ public sealed record XmlQuelle(
     /// <summary>Die Bytes der Rechnungs-XML, wie „XML speichern“ sie schreibt.</summary>
     public byte[] XmlDaten { get; init; } = [];
 
+    /// <summary>Die Bytes des PDFs, in das die XML eingebettet war (auch aus einer signierten Datei), sonst null.</summary>
+    public byte[]? PdfDaten { get; init; }
+
     /// <summary>Das Ergebnis der Signaturprüfung einer signierten Datei (.p7m), sonst null.</summary>
     public Hinweis? Signatur { get; init; }
 }
