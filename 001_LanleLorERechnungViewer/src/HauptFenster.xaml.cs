@@ -385,11 +385,11 @@ public partial class HauptFenster : Window
             {
                 Process.Start(new ProcessStartInfo(_dateiPfad) { UseShellExecute = true });
             }
-            else
+            else if (_rechnung?.Quelle.PdfDaten is { } pdf)
             {
                 // For any other extension (a signed .p7m, say), the PDF as loaded is passed to
                 // Anhaenge.Oeffnen under the file's base name with ".pdf".
-                Anhaenge.Oeffnen(Path.GetFileNameWithoutExtension(_dateiPfad) + ".pdf", _rechnung?.Quelle.PdfDaten ?? File.ReadAllBytes(_dateiPfad));
+                Anhaenge.Oeffnen(Path.GetFileNameWithoutExtension(_dateiPfad) + ".pdf", pdf);
             }
         }
         catch (Exception x)
