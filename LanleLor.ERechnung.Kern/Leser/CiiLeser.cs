@@ -46,28 +46,28 @@ public static class CiiLeser
     {
         private const string Ram = "urn:un:unece:uncefact:data:standard:ReusableAggregateBusinessInformationEntity:100";
 
-        private XmlZugriff gs;
-        private Rechnung gt;
+        private XmlZugriff zugriff;
+        private Rechnung rechnung;
 
         public Zustand(XmlZugriff z, Rechnung r)
         {
-            gs = z;
-            gt = r;
+            zugriff = z;
+            rechnung = r;
         }
 
 
         // Den gesamten Dateninhalt gemäß Datenmodell ausgeben.
         public void Alles()
         {
-            XElement wurzel = this.gs.Wurzel;
-            this.Kontext(this.gs.Element(wurzel, "rsm:ExchangedDocumentContext"));
-            this.Kopf(this.gs.Element(wurzel, "rsm:ExchangedDocument"));
+            XElement wurzel = this.zugriff.Wurzel;
+            this.Kontext(this.zugriff.Element(wurzel, "rsm:ExchangedDocumentContext"));
+            this.Kopf(this.zugriff.Element(wurzel, "rsm:ExchangedDocument"));
 
-            XElement transaktion = this.gs.Element(wurzel, "rsm:SupplyChainTradeTransaction");
-            this.Vereinbarung(this.gs.Element(transaktion, "ram:ApplicableHeaderTradeAgreement"));
-            this.Lieferung(this.gs.Element(transaktion, "ram:ApplicableHeaderTradeDelivery"));
-            this.Abrechnung(this.gs.Element(transaktion, "ram:ApplicableHeaderTradeSettlement"));
-            this.Positionen(this.gs.Elemente(
+            XElement transaktion = this.zugriff.Element(wurzel, "rsm:SupplyChainTradeTransaction");
+            this.Vereinbarung(this.zugriff.Element(transaktion, "ram:ApplicableHeaderTradeAgreement"));
+            this.Lieferung(this.zugriff.Element(transaktion, "ram:ApplicableHeaderTradeDelivery"));
+            this.Abrechnung(this.zugriff.Element(transaktion, "ram:ApplicableHeaderTradeSettlement"));
+            this.Positionen(this.zugriff.Elemente(
                 transaktion,
                 "ram:IncludedSupplyChainTradeLineItem").ToList());
         }
@@ -75,25 +75,25 @@ public static class CiiLeser
 
         private void Kontext(XElement k)
         {
-            this.gt.Spezifikation = this.gs.Text(k, "ram:GuidelineSpecifiedDocumentContextParameter/ram:ID");
-            this.gt.Prozess = this.gs.Text(k, "ram:BusinessProcessSpecifiedDocumentContextParameter/ram:ID");
+            this.rechnung.Spezifikation = this.zugriff.Text(k, "ram:GuidelineSpecifiedDocumentContextParameter/ram:ID");
+            this.rechnung.Prozess = this.zugriff.Text(k, "ram:BusinessProcessSpecifiedDocumentContextParameter/ram:ID");
         }
 
 
         private void Kopf(XElement d)
         {
-            this.gt.Nummer = this.gs.Text(d, "ram:ID");
-            this.gt.ArtCode = this.gs.Text(d, "ram:TypeCode");
-            this.gt.Datum = this.Datum(this.gs.Element(d, "ram:IssueDateTime"));
-            foreach (XElement notiz in this.gs.Elemente(d, "ram:IncludedNote"))
+            this.rechnung.Nummer = this.zugriff.Text(d, "ram:ID");
+            this.rechnung.ArtCode = this.zugriff.Text(d, "ram:TypeCode");
+            this.rechnung.Datum = this.Datum(this.zugriff.Element(d, "ram:IssueDateTime"));
+            foreach (XElement notiz in this.zugriff.Elemente(d, "ram:IncludedNote"))
             {
                 // Several Content elements are joined by line breaks. A note without content is
                 // dropped, even if it has a subject code.
-                string text = string.Join("\n", this.gs.Texte(notiz, "ram:Content"));
-                string? code = this.gs.Text(notiz, "ram:SubjectCode");
+                string text = string.Join("\n", this.zugriff.Texte(notiz, "ram:Content"));
+                string? code = this.zugriff.Text(notiz, "ram:SubjectCode");
                 if (text.Length > 0)
                 {
-                    this.gt.Hinweise.Add(new Hinweistext(text, code));
+                    this.rechnung.Hinweise.Add(new Hinweistext(text, code));
                 }
             }
         }
@@ -101,22 +101,22 @@ public static class CiiLeser
 
         private void Vereinbarung(XElement a)
         {
-            this.gt.Kaeuferreferenz = this.gs.Text(a, "ram:BuyerReference");
-            this.gt.Verkaeufer = this.Partei(this.gs.Element(a, "ram:SellerTradeParty"));
-            this.gt.Kaeufer = this.Partei(this.gs.Element(a, "ram:BuyerTradeParty"));
+            this.rechnung.Kaeuferreferenz = this.zugriff.Text(a, "ram:BuyerReference");
+            this.rechnung.Verkaeufer = this.Partei(this.zugriff.Element(a, "ram:SellerTradeParty"));
+            this.rechnung.Kaeufer = this.Partei(this.zugriff.Element(a, "ram:BuyerTradeParty"));
 
-            XElement? stv = this.gs.Element(a, "ram:SellerTaxRepresentativeTradeParty");
+            XElement? stv = this.zugriff.Element(a, "ram:SellerTaxRepresentativeTradeParty");
             if (stv is not null)
             {
-                this.gt.Steuervertreter = this.Partei(stv);
+                this.rechnung.Steuervertreter = this.Partei(stv);
             }
 
-            this.gt.Auftragsnummer = this.gs.Text(a, "ram:SellerOrderReferencedDocument/ram:IssuerAssignedID");
-            this.gt.Bestellnummer = this.gs.Text(a, "ram:BuyerOrderReferencedDocument/ram:IssuerAssignedID");
-            this.gt.Vertragsnummer = this.gs.Text(a, "ram:ContractReferencedDocument/ram:IssuerAssignedID");
-            foreach (XElement doc in this.gs.Elemente(a, "ram:AdditionalReferencedDocument"))
+            this.rechnung.Auftragsnummer = this.zugriff.Text(a, "ram:SellerOrderReferencedDocument/ram:IssuerAssignedID");
+            this.rechnung.Bestellnummer = this.zugriff.Text(a, "ram:BuyerOrderReferencedDocument/ram:IssuerAssignedID");
+            this.rechnung.Vertragsnummer = this.zugriff.Text(a, "ram:ContractReferencedDocument/ram:IssuerAssignedID");
+            foreach (XElement doc in this.zugriff.Elemente(a, "ram:AdditionalReferencedDocument"))
             {
-                string? typ = this.gs.Text(doc, "ram:TypeCode");
+                string? typ = this.zugriff.Text(doc, "ram:TypeCode");
                 switch (typ)
                 {
                     case "916":
@@ -124,39 +124,39 @@ public static class CiiLeser
                         break;
                     // Only the first entry with type 50 or 130 is taken. Later ones fail the guard
                     // and are not read. Every 916 entry becomes an attachment.
-                    case "50" when this.gt.Ausschreibung is null:
-                        this.gt.Ausschreibung = this.gs.Text(doc, "ram:IssuerAssignedID");
+                    case "50" when this.rechnung.Ausschreibung is null:
+                        this.rechnung.Ausschreibung = this.zugriff.Text(doc, "ram:IssuerAssignedID");
                         break;
-                    case "130" when this.gt.Objektkennung is null:
-                        this.gt.Objektkennung = this.Objektkennung(doc);
+                    case "130" when this.rechnung.Objektkennung is null:
+                        this.rechnung.Objektkennung = this.Objektkennung(doc);
                         break;
                 }
             }
 
-            this.gt.Projektnummer = this.gs.Text(a, "ram:SpecifiedProcuringProject/ram:ID");
-            this.gt.Projektname = this.gs.Text(a, "ram:SpecifiedProcuringProject/ram:Name");
+            this.rechnung.Projektnummer = this.zugriff.Text(a, "ram:SpecifiedProcuringProject/ram:ID");
+            this.rechnung.Projektname = this.zugriff.Text(a, "ram:SpecifiedProcuringProject/ram:Name");
         }
 
 
         private Kennung? Objektkennung(XElement doc)
         {
-            string? wert = this.gs.Text(doc, "ram:IssuerAssignedID");
-            return wert is null ? null : new Kennung(wert, this.gs.Text(doc, "ram:ReferenceTypeCode"));
+            string? wert = this.zugriff.Text(doc, "ram:IssuerAssignedID");
+            return wert is null ? null : new Kennung(wert, this.zugriff.Text(doc, "ram:ReferenceTypeCode"));
         }
 
 
         private void Anhang(XElement doc)
         {
-            string? kennung = this.gs.Text(doc, "ram:IssuerAssignedID");
-            string? bezeichnung = this.gs.Text(doc, "ram:Name");
-            string? quelle = this.gs.Text(doc, "ram:URIID");
-            XElement? objekt = this.gs.Element(doc, "ram:AttachmentBinaryObject");
+            string? kennung = this.zugriff.Text(doc, "ram:IssuerAssignedID");
+            string? bezeichnung = this.zugriff.Text(doc, "ram:Name");
+            string? quelle = this.zugriff.Text(doc, "ram:URIID");
+            XElement? objekt = this.zugriff.Element(doc, "ram:AttachmentBinaryObject");
             byte[] inhalt = [];
             if (objekt is not null)
             {
                 // Base64-Inhalt ist keine Nutzinformation des Datenmodells, sondern Träger der Datei; Leerraum
                 // wird entfernt.
-                this.gs.Markiere(objekt, true);
+                this.zugriff.Markiere(objekt, true);
                 // Whitespace, including line breaks, is stripped before decoding. Empty content
                 // gives an attachment with no bytes and no note.
                 string base64 = string.Concat(objekt.Value.Where(c => !char.IsWhiteSpace(c)));
@@ -170,16 +170,16 @@ public static class CiiLeser
                     {
                         // On invalid data the attachment is still added, with empty content. If
                         // both kennung and bezeichnung are null, the quoted name is empty.
-                        this.gs.Meldungen.Add($"Anhang „{kennung ?? bezeichnung}“ enthält ungültige Base64-Daten.");
+                        this.zugriff.Meldungen.Add($"Anhang „{kennung ?? bezeichnung}“ enthält ungültige Base64-Daten.");
                     }
                 }
             }
 
             // The name falls back from the filename attribute to the ID, then to the name, then to
             // "Anhang".
-            string name = this.gs.Text(objekt, "@filename") ?? kennung ?? bezeichnung ?? "Anhang";
-            this.gt.Anhaenge.Add(
-                new Anhang(name, this.gs.Text(objekt, "@mimeCode"), bezeichnung, inhalt, quelle) { Kennung = kennung });
+            string name = this.zugriff.Text(objekt, "@filename") ?? kennung ?? bezeichnung ?? "Anhang";
+            this.rechnung.Anhaenge.Add(
+                new Anhang(name, this.zugriff.Text(objekt, "@mimeCode"), bezeichnung, inhalt, quelle) { Kennung = kennung });
         }
 
 
@@ -191,11 +191,11 @@ public static class CiiLeser
                 return p;
             }
 
-            p.Name = this.gs.Text(e, "ram:Name");
-            p.Registernummer = this.gs.Text(e, "ram:SpecifiedLegalOrganization/ram:ID");
-            p.Handelsname = this.gs.Text(e, "ram:SpecifiedLegalOrganization/ram:TradingBusinessName");
+            p.Name = this.zugriff.Text(e, "ram:Name");
+            p.Registernummer = this.zugriff.Text(e, "ram:SpecifiedLegalOrganization/ram:ID");
+            p.Handelsname = this.zugriff.Text(e, "ram:SpecifiedLegalOrganization/ram:TradingBusinessName");
             // IDs are added before GlobalIDs. Values that are empty after trimming are skipped.
-            foreach (XElement id in this.gs.Elemente(e, "ram:ID"))
+            foreach (XElement id in this.zugriff.Elemente(e, "ram:ID"))
             {
                 string? wert = Leer(id.Value);
                 if (wert is not null)
@@ -204,7 +204,7 @@ public static class CiiLeser
                 }
             }
 
-            foreach (XElement id in this.gs.Elemente(e, "ram:GlobalID"))
+            foreach (XElement id in this.zugriff.Elemente(e, "ram:GlobalID"))
             {
                 string? wert = Leer(id.Value);
                 if (wert is not null)
@@ -213,13 +213,13 @@ public static class CiiLeser
                 }
             }
 
-            p.Rechtsform = this.gs.Text(e, "ram:Description");
-            p.Kontakt = this.Kontakt(this.gs.Element(e, "ram:DefinedTradeContact"));
-            p.Anschrift = this.Anschrift(this.gs.Element(e, "ram:PostalTradeAddress"));
-            XElement? uri = this.gs.Element(e, "ram:URIUniversalCommunication/ram:URIID");
+            p.Rechtsform = this.zugriff.Text(e, "ram:Description");
+            p.Kontakt = this.Kontakt(this.zugriff.Element(e, "ram:DefinedTradeContact"));
+            p.Anschrift = this.Anschrift(this.zugriff.Element(e, "ram:PostalTradeAddress"));
+            XElement? uri = this.zugriff.Element(e, "ram:URIUniversalCommunication/ram:URIID");
             p.ElektronischeAdresse = Leer(uri?.Value);
             p.ElektronischeAdresseSchema = Leer(uri?.Attribute("schemeID")?.Value);
-            foreach (XElement steuer in this.gs.Elemente(e, "ram:SpecifiedTaxRegistration/ram:ID"))
+            foreach (XElement steuer in this.zugriff.Elemente(e, "ram:SpecifiedTaxRegistration/ram:ID"))
             {
                 string? wert = Leer(steuer.Value);
                 if (wert is not null)
@@ -258,13 +258,13 @@ public static class CiiLeser
             }
 
             // Person and department are joined with ", ". If both are missing, the name is null.
-            string namen = string.Join(", ", new[] { this.gs.Text(c, "ram:PersonName"), this.gs.Text(c, "ram:DepartmentName") }
+            string namen = string.Join(", ", new[] { this.zugriff.Text(c, "ram:PersonName"), this.zugriff.Text(c, "ram:DepartmentName") }
                 .OfType<string>());
             var k = new Kontakt()
             {
                 Name = namen.Length > 0 ? namen : null,
-                Telefon = this.gs.Text(c, "ram:TelephoneUniversalCommunication/ram:CompleteNumber"),
-                Email = this.gs.Text(c, "ram:EmailURIUniversalCommunication/ram:URIID"),
+                Telefon = this.zugriff.Text(c, "ram:TelephoneUniversalCommunication/ram:CompleteNumber"),
+                Email = this.zugriff.Text(c, "ram:EmailURIUniversalCommunication/ram:URIID"),
             };
             // An empty contact is dropped rather than returned.
             return k.IstLeer ? null : k;
@@ -280,13 +280,13 @@ public static class CiiLeser
 
             var ad = new Anschrift()
             {
-                Plz = this.gs.Text(a, "ram:PostcodeCode"),
-                Zeile1 = this.gs.Text(a, "ram:LineOne"),
-                Zeile2 = this.gs.Text(a, "ram:LineTwo"),
-                Zeile3 = this.gs.Text(a, "ram:LineThree"),
-                Ort = this.gs.Text(a, "ram:CityName"),
-                Land = this.gs.Text(a, "ram:CountryID"),
-                Region = this.gs.Text(a, "ram:CountrySubDivisionName"),
+                Plz = this.zugriff.Text(a, "ram:PostcodeCode"),
+                Zeile1 = this.zugriff.Text(a, "ram:LineOne"),
+                Zeile2 = this.zugriff.Text(a, "ram:LineTwo"),
+                Zeile3 = this.zugriff.Text(a, "ram:LineThree"),
+                Ort = this.zugriff.Text(a, "ram:CityName"),
+                Land = this.zugriff.Text(a, "ram:CountryID"),
+                Region = this.zugriff.Text(a, "ram:CountrySubDivisionName"),
             };
             // An empty address is dropped rather than returned.
             return ad.IstLeer ? null : ad;
@@ -301,13 +301,13 @@ public static class CiiLeser
             }
 
             var l = new Lieferung();
-            XElement? ort = this.gs.Element(d, "ram:ShipToTradeParty");
+            XElement? ort = this.zugriff.Element(d, "ram:ShipToTradeParty");
             if (ort is not null)
             {
-                l.Name = this.gs.Text(ort, "ram:Name");
+                l.Name = this.zugriff.Text(ort, "ram:Name");
 
                 // Die Ortsangabe kommt aus ram:ID oder ram:GlobalID.
-                XElement? id = this.gs.Element(ort, "ram:ID") ?? this.gs.Element(ort, "ram:GlobalID");
+                XElement? id = this.zugriff.Element(ort, "ram:ID") ?? this.zugriff.Element(ort, "ram:GlobalID");
                 string? wert = Leer(id?.Value);
                 if (wert is not null)
                 {
@@ -315,18 +315,18 @@ public static class CiiLeser
                     l.Ort = new Kennung(wert, Leer(id!.Attribute("schemeID")?.Value));
                 }
 
-                l.Anschrift = this.Anschrift(this.gs.Element(ort, "ram:PostalTradeAddress"));
+                l.Anschrift = this.Anschrift(this.zugriff.Element(ort, "ram:PostalTradeAddress"));
             }
 
-            l.Datum = this.Datum(this.gs.Element(d, "ram:ActualDeliverySupplyChainEvent/ram:OccurrenceDateTime"));
+            l.Datum = this.Datum(this.zugriff.Element(d, "ram:ActualDeliverySupplyChainEvent/ram:OccurrenceDateTime"));
             // Lieferdatum is set even when the delivery object itself is not attached.
-            this.gt.Lieferdatum = l.Datum;
-            this.gt.Lieferavis = this.gs.Text(d, "ram:DespatchAdviceReferencedDocument/ram:IssuerAssignedID");
-            this.gt.Wareneingang = this.gs.Text(d, "ram:ReceivingAdviceReferencedDocument/ram:IssuerAssignedID");
+            this.rechnung.Lieferdatum = l.Datum;
+            this.rechnung.Lieferavis = this.zugriff.Text(d, "ram:DespatchAdviceReferencedDocument/ram:IssuerAssignedID");
+            this.rechnung.Wareneingang = this.zugriff.Text(d, "ram:ReceivingAdviceReferencedDocument/ram:IssuerAssignedID");
             // Advice references alone do not attach a delivery; they are stored on the invoice.
             if (l.Name is not null || l.Ort is not null || l.Anschrift is not null || l.Datum.HasValue)
             {
-                this.gt.Lieferung = l;
+                this.rechnung.Lieferung = l;
             }
         }
 
@@ -338,45 +338,45 @@ public static class CiiLeser
                 return;
             }
 
-            this.gt.Zahlung.GlaeubigerId = this.gs.Text(s, "ram:CreditorReferenceID");
-            this.gt.Zahlung.Verwendungszweck = this.gs.Text(s, "ram:PaymentReference");
-            this.gt.SteuerWaehrung = this.gs.Text(s, "ram:TaxCurrencyCode");
+            this.rechnung.Zahlung.GlaeubigerId = this.zugriff.Text(s, "ram:CreditorReferenceID");
+            this.rechnung.Zahlung.Verwendungszweck = this.zugriff.Text(s, "ram:PaymentReference");
+            this.rechnung.SteuerWaehrung = this.zugriff.Text(s, "ram:TaxCurrencyCode");
             // Defaults to EUR when absent. This is set before Zahlungsbedingungen and Summen,
             // which format discount amounts and compare currencies against it.
-            this.gt.Waehrung = this.gs.Text(s, "ram:InvoiceCurrencyCode") ?? "EUR";
-            XElement? abrKonto = this.gs.Element(s, "ram:PayeeTradeParty");
-            if (abrKonto is not null)
+            this.rechnung.Waehrung = this.zugriff.Text(s, "ram:InvoiceCurrencyCode") ?? "EUR";
+            XElement? zahlungsempfaenger = this.zugriff.Element(s, "ram:PayeeTradeParty");
+            if (zahlungsempfaenger is not null)
             {
-                this.gt.Zahlungsempfaenger = this.Partei(abrKonto);
+                this.rechnung.Zahlungsempfaenger = this.Partei(zahlungsempfaenger);
             }
 
-            this.Zahlungsarten(this.gs.Elemente(s, "ram:SpecifiedTradeSettlementPaymentMeans").ToList());
+            this.Zahlungsarten(this.zugriff.Elemente(s, "ram:SpecifiedTradeSettlementPaymentMeans").ToList());
             this.Steuern(s);
 
-            XElement? zeitraum = this.gs.Element(s, "ram:BillingSpecifiedPeriod");
-            this.gt.ZeitraumVon = this.Datum(this.gs.Element(zeitraum, "ram:StartDateTime"));
-            this.gt.ZeitraumBis = this.Datum(this.gs.Element(zeitraum, "ram:EndDateTime"));
-            foreach (XElement e in this.gs.Elemente(s, "ram:SpecifiedTradeAllowanceCharge"))
+            XElement? zeitraum = this.zugriff.Element(s, "ram:BillingSpecifiedPeriod");
+            this.rechnung.ZeitraumVon = this.Datum(this.zugriff.Element(zeitraum, "ram:StartDateTime"));
+            this.rechnung.ZeitraumBis = this.Datum(this.zugriff.Element(zeitraum, "ram:EndDateTime"));
+            foreach (XElement e in this.zugriff.Elemente(s, "ram:SpecifiedTradeAllowanceCharge"))
             {
-                this.gt.ZuAbschlaege.Add(this.ZuAbschlag(e));
+                this.rechnung.ZuAbschlaege.Add(this.ZuAbschlag(e));
             }
 
-            this.Zahlungsbedingungen(this.gs.Elemente(s, "ram:SpecifiedTradePaymentTerms").ToList());
-            foreach (XElement doc in this.gs.Elemente(s, "ram:InvoiceReferencedDocument"))
+            this.Zahlungsbedingungen(this.zugriff.Elemente(s, "ram:SpecifiedTradePaymentTerms").ToList());
+            foreach (XElement doc in this.zugriff.Elemente(s, "ram:InvoiceReferencedDocument"))
             {
-                string? nr = this.gs.Text(doc, "ram:IssuerAssignedID");
+                string? nr = this.zugriff.Text(doc, "ram:IssuerAssignedID");
                 // Parsed even when the number is missing, so the date still counts as read and any
                 // note is still recorded.
-                DateOnly? datum = this.Datum(this.gs.Element(doc, "ram:FormattedIssueDateTime"));
+                DateOnly? datum = this.Datum(this.zugriff.Element(doc, "ram:FormattedIssueDateTime"));
                 // Entries without a number are dropped.
                 if (nr is not null)
                 {
-                    this.gt.Vorgaengerrechnungen.Add(new Referenz(nr, datum));
+                    this.rechnung.Vorgaengerrechnungen.Add(new Referenz(nr, datum));
                 }
             }
 
-            this.gt.Buchungsreferenz = this.gs.Text(s, "ram:ReceivableSpecifiedTradeAccountingAccount/ram:ID");
-            this.Summen(this.gs.Element(s, "ram:SpecifiedTradeSettlementHeaderMonetarySummation"));
+            this.rechnung.Buchungsreferenz = this.zugriff.Text(s, "ram:ReceivableSpecifiedTradeAccountingAccount/ram:ID");
+            this.Summen(this.zugriff.Element(s, "ram:SpecifiedTradeSettlementHeaderMonetarySummation"));
         }
 
 
@@ -389,48 +389,48 @@ public static class CiiLeser
                 XElement z = mittel[i];
                 if (i == 0)
                 {
-                    this.gt.Zahlung.ArtCode = this.gs.Text(z, "ram:TypeCode");
-                    this.gt.Zahlung.ArtText = this.gs.Text(z, "ram:Information");
+                    this.rechnung.Zahlung.ArtCode = this.zugriff.Text(z, "ram:TypeCode");
+                    this.rechnung.Zahlung.ArtText = this.zugriff.Text(z, "ram:Information");
                 }
                 else
                 {
                     // Looked up directly with the Ram namespace. Only a code equal to the first
                     // means' code is marked, so a differing code is left for the unread list.
                     XElement? artCode = z.Element(XName.Get("TypeCode", Ram));
-                    if (artCode is not null && Leer(artCode.Value) == this.gt.Zahlung.ArtCode)
+                    if (artCode is not null && Leer(artCode.Value) == this.rechnung.Zahlung.ArtCode)
                     {
-                        this.gs.Markiere(artCode, false);
+                        this.zugriff.Markiere(artCode, false);
                     }
 
                     XElement? artText = z.Element(XName.Get("Information", Ram));
-                    if (artText is not null && Leer(artText.Value) == this.gt.Zahlung.ArtText)
+                    if (artText is not null && Leer(artText.Value) == this.rechnung.Zahlung.ArtText)
                     {
-                        this.gs.Markiere(artText, false);
+                        this.zugriff.Markiere(artText, false);
                     }
                 }
 
-                XElement? konto = this.gs.Element(z, "ram:PayeePartyCreditorFinancialAccount");
-                string? bic = this.gs.Text(z, "ram:PayeeSpecifiedCreditorFinancialInstitution/ram:BICID");
+                XElement? konto = this.zugriff.Element(z, "ram:PayeePartyCreditorFinancialAccount");
+                string? bic = this.zugriff.Text(z, "ram:PayeeSpecifiedCreditorFinancialInstitution/ram:BICID");
                 // The IBAN falls back to the proprietary account ID. An account with only a BIC is
                 // kept with an empty IBAN.
-                string? iban = this.gs.Text(konto, "ram:IBANID") ?? this.gs.Text(konto, "ram:ProprietaryID");
+                string? iban = this.zugriff.Text(konto, "ram:IBANID") ?? this.zugriff.Text(konto, "ram:ProprietaryID");
                 if (iban is not null)
                 {
-                    this.gt.Zahlung.Konten.Add(new Bankkonto(iban, this.gs.Text(konto, "ram:AccountName"), bic));
+                    this.rechnung.Zahlung.Konten.Add(new Bankkonto(iban, this.zugriff.Text(konto, "ram:AccountName"), bic));
                 }
                 else if (bic is not null)
                 {
-                    this.gt.Zahlung.Konten.Add(new Bankkonto(string.Empty, this.gs.Text(konto, "ram:AccountName"), bic));
+                    this.rechnung.Zahlung.Konten.Add(new Bankkonto(string.Empty, this.zugriff.Text(konto, "ram:AccountName"), bic));
                 }
 
                 // The first non-null value across all payment means wins. Each field is filled
                 // independently.
-                this.gt.Zahlung.Lastschriftkonto ??= this.gs.Text(
+                this.rechnung.Zahlung.Lastschriftkonto ??= this.zugriff.Text(
                     z,
                     "ram:PayerPartyDebtorFinancialAccount/ram:IBANID");
-                XElement? karte = this.gs.Element(z, "ram:ApplicableTradeSettlementFinancialCard");
-                this.gt.Zahlung.KartenNummer ??= this.gs.Text(karte, "ram:ID");
-                this.gt.Zahlung.KartenInhaber ??= this.gs.Text(karte, "ram:CardholderName");
+                XElement? karte = this.zugriff.Element(z, "ram:ApplicableTradeSettlementFinancialCard");
+                this.rechnung.Zahlung.KartenNummer ??= this.zugriff.Text(karte, "ram:ID");
+                this.rechnung.Zahlung.KartenInhaber ??= this.zugriff.Text(karte, "ram:CardholderName");
             }
         }
 
@@ -440,37 +440,36 @@ public static class CiiLeser
             List<string> freitexte = [];
             foreach (XElement b in bedingungen)
             {
-                freitexte.AddRange(this.gs.Texte(b, "ram:Description"));
+                freitexte.AddRange(this.zugriff.Texte(b, "ram:Description"));
                 // The first due date and the first mandate win. Descriptions from all terms are
                 // collected and joined by line breaks.
-                this.gt.Faelligkeit ??= this.Datum(this.gs.Element(b, "ram:DueDateDateTime"));
-                this.gt.Zahlung.Mandat ??= this.gs.Text(b, "ram:DirectDebitMandateID");
-                foreach (XElement st in this.gs.Elemente(b, "ram:ApplicableTradePaymentDiscountTerms"))
+                this.rechnung.Faelligkeit ??= this.Datum(this.zugriff.Element(b, "ram:DueDateDateTime"));
+                this.rechnung.Zahlung.Mandat ??= this.zugriff.Text(b, "ram:DirectDebitMandateID");
+                foreach (XElement st in this.zugriff.Elemente(b, "ram:ApplicableTradePaymentDiscountTerms"))
                 {
                     string? skonto = this.Skonto(st);
                     if (skonto is not null)
                     {
-                        this.gt.Zahlung.Skonto.Add(skonto);
+                        this.rechnung.Zahlung.Skonto.Add(skonto);
                     }
                 }
             }
 
             if (freitexte.Count > 0)
             {
-                this.gt.Zahlung.Bedingungen = string.Join("\n", freitexte);
+                this.rechnung.Zahlung.Bedingungen = string.Join("\n", freitexte);
             }
         }
 
 
         private string? Skonto(XElement s)
         {
-            const int eins = 1;
-            decimal? satz = this.gs.Dezimal(s, "ram:CalculationPercent");
-            decimal? basis = this.gs.Dezimal(s, "ram:BasisAmount");
-            decimal? betrag = this.gs.Dezimal(s, "ram:ActualDiscountAmount");
-            decimal? tage = this.gs.Dezimal(s, "ram:BasisPeriodMeasure");
-            string? einheit = this.gs.Text(s, "ram:BasisPeriodMeasure/@unitCode");
-            DateOnly? datum = this.Datum(this.gs.Element(s, "ram:BasisDateTime"));
+            decimal? satz = this.zugriff.Dezimal(s, "ram:CalculationPercent");
+            decimal? basis = this.zugriff.Dezimal(s, "ram:BasisAmount");
+            decimal? betrag = this.zugriff.Dezimal(s, "ram:ActualDiscountAmount");
+            decimal? tage = this.zugriff.Dezimal(s, "ram:BasisPeriodMeasure");
+            string? einheit = this.zugriff.Text(s, "ram:BasisPeriodMeasure/@unitCode");
+            DateOnly? datum = this.Datum(this.zugriff.Element(s, "ram:BasisDateTime"));
             // A base amount alone yields no text.
             if (satz is null && betrag is null && tage is null && datum is null)
             {
@@ -481,7 +480,7 @@ public static class CiiLeser
             // parentheses further down only when both are present.
             string text = satz.HasValue
                 ? Format.Prozent(satz.Value) + " Skonto"
-                : betrag.HasValue ? "Skonto " + Format.Betrag(betrag.Value, this.gt.Waehrung) : "Skonto";
+                : betrag.HasValue ? "Skonto " + Format.Betrag(betrag.Value, this.rechnung.Waehrung) : "Skonto";
             // A period takes precedence over a date; the date is then ignored.
             if (tage.HasValue)
             {
@@ -489,10 +488,10 @@ public static class CiiLeser
                 // to days. Example: 10 with no unit reads "… bei Zahlung innerhalb von 10 Tagen".
                 string zeitraum = einheit switch
                 {
-                    "MON" => tage == eins ? "Monat" : "Monaten",
-                    "WEE" => tage == eins ? "Woche" : "Wochen",
-                    "ANN" => tage == eins ? "Jahr" : "Jahren",
-                    _ => tage == eins ? "Tag" : "Tagen",
+                    "MON" => tage == 1 ? "Monat" : "Monaten",
+                    "WEE" => tage == 1 ? "Woche" : "Wochen",
+                    "ANN" => tage == 1 ? "Jahr" : "Jahren",
+                    _ => tage == 1 ? "Tag" : "Tagen",
                 };
                 text += " bei Zahlung innerhalb von " + Format.Menge(tage.Value) + " " + zeitraum;
             }
@@ -503,12 +502,12 @@ public static class CiiLeser
 
             if (basis.HasValue)
             {
-                text += " auf " + Format.Betrag(basis.Value, this.gt.Waehrung);
+                text += " auf " + Format.Betrag(basis.Value, this.rechnung.Waehrung);
             }
 
             if (satz.HasValue && betrag.HasValue)
             {
-                text += " (" + Format.Betrag(betrag.Value, this.gt.Waehrung) + ")";
+                text += " (" + Format.Betrag(betrag.Value, this.rechnung.Waehrung) + ")";
             }
 
             return text;
@@ -517,52 +516,52 @@ public static class CiiLeser
 
         private void Steuern(XElement s)
         {
-            foreach (XElement st in this.gs.Elemente(s, "ram:ApplicableTradeTax"))
+            foreach (XElement st in this.zugriff.Elemente(s, "ram:ApplicableTradeTax"))
             {
                 // The value is not kept. As with the line status in Position, the call only makes
                 // the element count as read.
-                this.gs.Text(st, "ram:TypeCode");
+                this.zugriff.Text(st, "ram:TypeCode");
                 Steuerzeile z = new Steuerzeile()
                 {
-                    Betrag = this.gs.Dezimal(st, "ram:CalculatedAmount") ?? 0m,
-                    Basis = this.gs.Dezimal(st, "ram:BasisAmount") ?? 0m,
-                    Kategorie = this.gs.Text(st, "ram:CategoryCode") ?? "S",
-                    Satz = this.gs.Dezimal(st, "ram:RateApplicablePercent"),
-                    Befreiungsgrund = this.gs.Text(st, "ram:ExemptionReason"),
-                    BefreiungsCode = this.gs.Text(st, "ram:ExemptionReasonCode"),
+                    Betrag = this.zugriff.Dezimal(st, "ram:CalculatedAmount") ?? 0m,
+                    Basis = this.zugriff.Dezimal(st, "ram:BasisAmount") ?? 0m,
+                    Kategorie = this.zugriff.Text(st, "ram:CategoryCode") ?? "S",
+                    Satz = this.zugriff.Dezimal(st, "ram:RateApplicablePercent"),
+                    Befreiungsgrund = this.zugriff.Text(st, "ram:ExemptionReason"),
+                    BefreiungsCode = this.zugriff.Text(st, "ram:ExemptionReasonCode"),
                 };
-                this.gt.Steuern.Add(z);
+                this.rechnung.Steuern.Add(z);
 
                 // Steuerzeitpunkt und dessen Code gelten für die ganze Rechnung; maßgeblich ist die erste Angabe.
-                string? zeitpunktCode = this.gs.Text(st, "ram:DueDateTypeCode");
-                DateOnly? zeitpunkt = this.Datum(this.gs.Element(st, "ram:TaxPointDate"));
+                string? zeitpunktCode = this.zugriff.Text(st, "ram:DueDateTypeCode");
+                DateOnly? zeitpunkt = this.Datum(this.zugriff.Element(st, "ram:TaxPointDate"));
                 // Code and date are taken independently, so they may come from different tax
                 // entries.
-                this.gt.SteuerzeitpunktCode ??= zeitpunktCode;
-                this.gt.Steuerzeitpunkt ??= zeitpunkt;
+                this.rechnung.SteuerzeitpunktCode ??= zeitpunktCode;
+                this.rechnung.Steuerzeitpunkt ??= zeitpunkt;
             }
         }
 
 
         private void Summen(XElement? m)
         {
-            Summen z = this.gt.Summen;
-            z.Positionen = this.gs.Dezimal(m, "ram:LineTotalAmount");
-            z.Abschlaege = this.gs.Dezimal(m, "ram:AllowanceTotalAmount");
-            z.Zuschlaege = this.gs.Dezimal(m, "ram:ChargeTotalAmount");
-            z.Netto = this.gs.Dezimal(m, "ram:TaxBasisTotalAmount");
-            foreach (XElement el in this.gs.Elemente(m, "ram:TaxTotalAmount"))
+            Summen z = this.rechnung.Summen;
+            z.Positionen = this.zugriff.Dezimal(m, "ram:LineTotalAmount");
+            z.Abschlaege = this.zugriff.Dezimal(m, "ram:AllowanceTotalAmount");
+            z.Zuschlaege = this.zugriff.Dezimal(m, "ram:ChargeTotalAmount");
+            z.Netto = this.zugriff.Dezimal(m, "ram:TaxBasisTotalAmount");
+            foreach (XElement el in this.zugriff.Elemente(m, "ram:TaxTotalAmount"))
             {
                 // Parsed here rather than through Dezimal because each occurrence's currencyID is
                 // needed. NumberStyles.Float accepts a sign, a decimal point and an exponent, but
                 // no thousands separators. An invalid value is noted and assigned to neither slot.
                 if (!decimal.TryParse(el.Value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out decimal wert))
                 {
-                    this.gs.Meldungen.Add($"Ungültige Zahl „{el.Value.Trim()}“ in ram:TaxTotalAmount.");
+                    this.zugriff.Meldungen.Add($"Ungültige Zahl „{el.Value.Trim()}“ in ram:TaxTotalAmount.");
                 }
                 else
                 {
-                    string? grund = Leer(el.Attribute("currencyID")?.Value);
+                    string? waehrung = Leer(el.Attribute("currencyID")?.Value);
 
                     // An amount goes to the tax-currency slot only when a tax currency is set, its
                     // currencyID matches it and that differs from the invoice currency. Example:
@@ -570,7 +569,7 @@ public static class CiiLeser
                     // SteuerInSteuerwaehrung, and a USD amount or one without currencyID goes to
                     // Steuer. If both currencies are equal, every amount goes to Steuer and the
                     // first wins.
-                    if (this.gt.SteuerWaehrung is not null && grund == this.gt.SteuerWaehrung && grund != this.gt.Waehrung)
+                    if (this.rechnung.SteuerWaehrung is not null && waehrung == this.rechnung.SteuerWaehrung && waehrung != this.rechnung.Waehrung)
                     {
                         z.SteuerInSteuerwaehrung ??= wert;
                     }
@@ -581,10 +580,10 @@ public static class CiiLeser
                 }
             }
 
-            z.Rundung = this.gs.Dezimal(m, "ram:RoundingAmount");
-            z.Brutto = this.gs.Dezimal(m, "ram:GrandTotalAmount");
-            z.Vorauszahlung = this.gs.Dezimal(m, "ram:TotalPrepaidAmount");
-            z.Zahlbetrag = this.gs.Dezimal(m, "ram:DuePayableAmount");
+            z.Rundung = this.zugriff.Dezimal(m, "ram:RoundingAmount");
+            z.Brutto = this.zugriff.Dezimal(m, "ram:GrandTotalAmount");
+            z.Vorauszahlung = this.zugriff.Dezimal(m, "ram:TotalPrepaidAmount");
+            z.Zahlbetrag = this.zugriff.Dezimal(m, "ram:DuePayableAmount");
         }
 
 
@@ -593,21 +592,21 @@ public static class CiiLeser
             ZuAbschlag z = new ZuAbschlag()
             {
                 IstZuschlag = string.Equals(
-                    this.gs.Text(e, "ram:ChargeIndicator/udt:Indicator"),
+                    this.zugriff.Text(e, "ram:ChargeIndicator/udt:Indicator"),
                     "true",
                     StringComparison.OrdinalIgnoreCase),
-                Prozent = this.gs.Dezimal(e, "ram:CalculationPercent"),
-                Basis = this.gs.Dezimal(e, "ram:BasisAmount"),
-                Betrag = this.gs.Dezimal(e, "ram:ActualAmount") ?? 0m,
-                GrundCode = this.gs.Text(e, "ram:ReasonCode"),
-                Grund = this.gs.Text(e, "ram:Reason"),
+                Prozent = this.zugriff.Dezimal(e, "ram:CalculationPercent"),
+                Basis = this.zugriff.Dezimal(e, "ram:BasisAmount"),
+                Betrag = this.zugriff.Dezimal(e, "ram:ActualAmount") ?? 0m,
+                GrundCode = this.zugriff.Text(e, "ram:ReasonCode"),
+                Grund = this.zugriff.Text(e, "ram:Reason"),
             };
-            XElement? st = this.gs.Element(e, "ram:CategoryTradeTax");
+            XElement? st = this.zugriff.Element(e, "ram:CategoryTradeTax");
             if (st is not null)
             {
-                this.gs.Text(st, "ram:TypeCode");
-                z.SteuerKategorie = this.gs.Text(st, "ram:CategoryCode");
-                z.SteuerSatz = this.gs.Dezimal(st, "ram:RateApplicablePercent");
+                this.zugriff.Text(st, "ram:TypeCode");
+                z.SteuerKategorie = this.zugriff.Text(st, "ram:CategoryCode");
+                z.SteuerSatz = this.zugriff.Dezimal(st, "ram:RateApplicablePercent");
             }
 
             return z;
@@ -651,7 +650,7 @@ public static class CiiLeser
                 }
                 else
                 {
-                    this.gt.Positionen.Add(position);
+                    this.rechnung.Positionen.Add(position);
                 }
             }
         }
@@ -682,30 +681,30 @@ public static class CiiLeser
         private (Position Position, string? Eltern) Position(XElement e)
         {
             Position p = new Position();
-            XElement? doc = this.gs.Element(e, "ram:AssociatedDocumentLineDocument");
+            XElement? doc = this.zugriff.Element(e, "ram:AssociatedDocumentLineDocument");
             // A missing LineID becomes the empty string, so such lines can still be keyed in
             // Positionen.
-            p.Id = this.gs.Text(doc, "ram:LineID") ?? string.Empty;
-            string? eltern = this.gs.Text(doc, "ram:ParentLineID");
+            p.Id = this.zugriff.Text(doc, "ram:LineID") ?? string.Empty;
+            string? eltern = this.zugriff.Text(doc, "ram:ParentLineID");
 
             // Der Positionsstatus hat im Datenmodell keine Entsprechung; er gilt nur als gelesen.
-            this.gs.Text(doc, "ram:LineStatusCode");
-            this.gs.Text(doc, "ram:LineStatusReasonCode");
-            List<string> notizen = this.gs.Elemente(doc, "ram:IncludedNote")
-                .Select(n => string.Join("\n", this.gs.Texte(n, "ram:Content")))
+            this.zugriff.Text(doc, "ram:LineStatusCode");
+            this.zugriff.Text(doc, "ram:LineStatusReasonCode");
+            List<string> notizen = this.zugriff.Elemente(doc, "ram:IncludedNote")
+                .Select(n => string.Join("\n", this.zugriff.Texte(n, "ram:Content")))
                 .Where(t => t.Length > 0).ToList();
             p.Notiz = notizen.Count > 0 ? string.Join("\n", notizen) : null;
-            this.Produkt(p, this.gs.Element(e, "ram:SpecifiedTradeProduct"));
-            this.Preise(p, this.gs.Element(e, "ram:SpecifiedLineTradeAgreement"));
-            this.Lieferangaben(p, this.gs.Element(e, "ram:SpecifiedLineTradeDelivery"));
-            this.Positionsabrechnung(p, this.gs.Element(e, "ram:SpecifiedLineTradeSettlement"));
+            this.Produkt(p, this.zugriff.Element(e, "ram:SpecifiedTradeProduct"));
+            this.Preise(p, this.zugriff.Element(e, "ram:SpecifiedLineTradeAgreement"));
+            this.Lieferangaben(p, this.zugriff.Element(e, "ram:SpecifiedLineTradeDelivery"));
+            this.Positionsabrechnung(p, this.zugriff.Element(e, "ram:SpecifiedLineTradeSettlement"));
             return (p, eltern);
         }
 
 
         private void Produkt(Position p, XElement? prod)
         {
-            XElement? global = this.gs.Element(prod, "ram:GlobalID");
+            XElement? global = this.zugriff.Element(prod, "ram:GlobalID");
             string? wert = Leer(global?.Value);
             if (wert is not null)
             {
@@ -713,14 +712,14 @@ public static class CiiLeser
                 p.Standardkennung = new Kennung(wert, Leer(global!.Attribute("schemeID")?.Value));
             }
 
-            p.ArtikelnrVerkaeufer = this.gs.Text(prod, "ram:SellerAssignedID");
-            p.ArtikelnrKaeufer = this.gs.Text(prod, "ram:BuyerAssignedID");
-            p.Bezeichnung = this.gs.Text(prod, "ram:Name");
-            p.Beschreibung = this.gs.Text(prod, "ram:Description");
-            foreach (XElement mk in this.gs.Elemente(prod, "ram:ApplicableProductCharacteristic"))
+            p.ArtikelnrVerkaeufer = this.zugriff.Text(prod, "ram:SellerAssignedID");
+            p.ArtikelnrKaeufer = this.zugriff.Text(prod, "ram:BuyerAssignedID");
+            p.Bezeichnung = this.zugriff.Text(prod, "ram:Name");
+            p.Beschreibung = this.zugriff.Text(prod, "ram:Description");
+            foreach (XElement mk in this.zugriff.Elemente(prod, "ram:ApplicableProductCharacteristic"))
             {
-                string? name = this.gs.Text(mk, "ram:Description");
-                string? wert2 = this.gs.Text(mk, "ram:Value");
+                string? name = this.zugriff.Text(mk, "ram:Description");
+                string? wert2 = this.zugriff.Text(mk, "ram:Value");
                 if (name is not null || wert2 is not null)
                 {
                     // A missing name or value becomes the empty string, as long as one of the two
@@ -729,7 +728,7 @@ public static class CiiLeser
                 }
             }
 
-            foreach (XElement k in this.gs.Elemente(prod, "ram:DesignatedProductClassification/ram:ClassCode"))
+            foreach (XElement k in this.zugriff.Elemente(prod, "ram:DesignatedProductClassification/ram:ClassCode"))
             {
                 string? klasse = Leer(k.Value);
                 if (klasse is not null)
@@ -738,8 +737,8 @@ public static class CiiLeser
                 }
             }
 
-            p.Herkunftsland = this.gs.Text(prod, "ram:OriginTradeCountry/ram:ID");
-            foreach (XElement inst in this.gs.Elemente(prod, "ram:IndividualTradeProductInstance"))
+            p.Herkunftsland = this.zugriff.Text(prod, "ram:OriginTradeCountry/ram:ID");
+            foreach (XElement inst in this.zugriff.Elemente(prod, "ram:IndividualTradeProductInstance"))
             {
                 // SerialID and SupplierAssignedSerialID both get the same label.
                 foreach ((string name, string bezeichnung) in new[]
@@ -748,17 +747,17 @@ public static class CiiLeser
                     ("ram:BuyerAssignedSerialID", "Seriennummer (Käufer)"), ("ram:BatchID", "Chargennummer"),
                 })
                 {
-                    foreach (string w in this.gs.Texte(inst, name))
+                    foreach (string w in this.zugriff.Texte(inst, name))
                     {
                         p.Zusatzangaben.Add(new Merkmal(bezeichnung, w));
                     }
                 }
             }
 
-            foreach (XElement inh in this.gs.Elemente(prod, "ram:IncludedReferencedProduct"))
+            foreach (XElement inh in this.zugriff.Elemente(prod, "ram:IncludedReferencedProduct"))
             {
                 List<string> teile = [];
-                string? name = this.gs.Text(inh, "ram:Name");
+                string? name = this.zugriff.Text(inh, "ram:Name");
                 if (name is not null)
                 {
                     teile.Add(name);
@@ -768,9 +767,9 @@ public static class CiiLeser
                 // listed separately only when a different seller ID is present. Example: seller S1
                 // and buyer B7 give "Käufer-Nr. B7, Art.-Nr. S1"; buyer B7 alone gives "Art.-Nr.
                 // B7".
-                string? kennung = this.gs.Text(inh, "ram:SellerAssignedID") ?? this.gs.Text(inh, "ram:BuyerAssignedID");
-                string? id = this.gs.Text(inh, "ram:GlobalID");
-                string? kaeuferid = this.gs.Text(inh, "ram:BuyerAssignedID");
+                string? kennung = this.zugriff.Text(inh, "ram:SellerAssignedID") ?? this.zugriff.Text(inh, "ram:BuyerAssignedID");
+                string? id = this.zugriff.Text(inh, "ram:GlobalID");
+                string? kaeuferid = this.zugriff.Text(inh, "ram:BuyerAssignedID");
                 if (kaeuferid is not null && kennung != kaeuferid)
                 {
                     teile.Add("Käufer-Nr. " + kaeuferid);
@@ -786,15 +785,15 @@ public static class CiiLeser
                     teile.Add("ID " + id);
                 }
 
-                decimal? menge = this.gs.Dezimal(inh, "ram:UnitQuantity");
+                decimal? menge = this.zugriff.Dezimal(inh, "ram:UnitQuantity");
                 if (menge is not null)
                 {
-                    string? einheit = this.gs.Text(inh, "ram:UnitQuantity/@unitCode");
+                    string? einheit = this.zugriff.Text(inh, "ram:UnitQuantity/@unitCode");
                     teile.Add("Menge " + Format.Menge(menge.Value) + (einheit is null ? string.Empty : " " + einheit));
                 }
 
                 // Only marks the description as read; it is not part of the text.
-                this.gs.Text(inh, "ram:Description");
+                this.zugriff.Text(inh, "ram:Description");
                 if (teile.Count > 0)
                 {
                     p.Zusatzangaben.Add(new Merkmal("Enthaltenes Produkt", string.Join(", ", teile)));
@@ -805,18 +804,18 @@ public static class CiiLeser
 
         private void Preise(Position p, XElement? a)
         {
-            XElement? brutto = this.gs.Element(a, "ram:GrossPriceProductTradePrice");
-            XElement? netto = this.gs.Element(a, "ram:NetPriceProductTradePrice");
-            p.Bruttopreis = this.gs.Dezimal(brutto, "ram:ChargeAmount");
-            decimal? bruttoBasis = this.gs.Dezimal(brutto, "ram:BasisQuantity");
-            string? bruttoEinheit = this.gs.Text(brutto, "ram:BasisQuantity/@unitCode");
+            XElement? brutto = this.zugriff.Element(a, "ram:GrossPriceProductTradePrice");
+            XElement? netto = this.zugriff.Element(a, "ram:NetPriceProductTradePrice");
+            p.Bruttopreis = this.zugriff.Dezimal(brutto, "ram:ChargeAmount");
+            decimal? bruttoBasis = this.zugriff.Dezimal(brutto, "ram:BasisQuantity");
+            string? bruttoEinheit = this.zugriff.Text(brutto, "ram:BasisQuantity/@unitCode");
 
             // Die Zu- und Abschläge am Bruttopreis ergeben zusammen den Preisnachlass.
             decimal? rabatt = null;
-            foreach (XElement ac in this.gs.Elemente(brutto, "ram:AppliedTradeAllowanceCharge"))
+            foreach (XElement ac in this.zugriff.Elemente(brutto, "ram:AppliedTradeAllowanceCharge"))
             {
-                this.gs.Text(ac, "ram:ChargeIndicator/udt:Indicator");
-                decimal? wert = this.gs.Dezimal(ac, "ram:ActualAmount");
+                this.zugriff.Text(ac, "ram:ChargeIndicator/udt:Indicator");
+                decimal? wert = this.zugriff.Dezimal(ac, "ram:ActualAmount");
                 if (wert is not null)
                 {
                     // Stays null when no amount is present. Amounts of 1.50 and 0.50 give 2.00.
@@ -825,26 +824,26 @@ public static class CiiLeser
             }
 
             p.Preisnachlass = rabatt;
-            p.Preis = this.gs.Dezimal(netto, "ram:ChargeAmount") ?? 0m;
+            p.Preis = this.zugriff.Dezimal(netto, "ram:ChargeAmount") ?? 0m;
             // Basis quantity and unit each fall back to the gross price on their own, so they may
             // come from different prices.
-            p.Basismenge = this.gs.Dezimal(netto, "ram:BasisQuantity") ?? bruttoBasis;
-            p.BasismengeEinheit = this.gs.Text(netto, "ram:BasisQuantity/@unitCode") ?? bruttoEinheit;
-            p.Bestellposition = this.gs.Text(a, "ram:BuyerOrderReferencedDocument/ram:LineID");
+            p.Basismenge = this.zugriff.Dezimal(netto, "ram:BasisQuantity") ?? bruttoBasis;
+            p.BasismengeEinheit = this.zugriff.Text(netto, "ram:BasisQuantity/@unitCode") ?? bruttoEinheit;
+            p.Bestellposition = this.zugriff.Text(a, "ram:BuyerOrderReferencedDocument/ram:LineID");
         }
 
 
         private void Lieferangaben(Position p, XElement? d)
         {
-            p.Menge = this.gs.Dezimal(d, "ram:BilledQuantity") ?? 0m;
-            p.Einheit = this.gs.Text(d, "ram:BilledQuantity/@unitCode");
+            p.Menge = this.zugriff.Dezimal(d, "ram:BilledQuantity") ?? 0m;
+            p.Einheit = this.zugriff.Text(d, "ram:BilledQuantity/@unitCode");
             foreach ((string name, string bezeichnung) in new[]
             {
                 ("ram:ShipToTradeParty", "Lieferung an"), ("ram:UltimateShipToTradeParty", "Endempfänger"),
                 ("ram:ShipFromTradeParty", "Versand von"),
             })
             {
-                string? ort = this.ParteiText(this.gs.Element(d, name));
+                string? ort = this.ParteiText(this.zugriff.Element(d, name));
                 if (ort is not null)
                 {
                     p.Zusatzangaben.Add(new Merkmal(bezeichnung, ort));
@@ -852,7 +851,7 @@ public static class CiiLeser
             }
 
             var datum = this.Datum(
-                this.gs.Element(d, "ram:ActualDeliverySupplyChainEvent/ram:OccurrenceDateTime"));
+                this.zugriff.Element(d, "ram:ActualDeliverySupplyChainEvent/ram:OccurrenceDateTime"));
             if (datum.HasValue)
             {
                 p.Zusatzangaben.Add(new Merkmal("Lieferdatum", Format.Datum(datum.Value)));
@@ -866,7 +865,7 @@ public static class CiiLeser
                 ("ram:DeliveryNoteReferencedDocument/ram:IssuerAssignedID", "Lieferschein"),
             })
             {
-                string? wert = this.gs.Text(d, name);
+                string? wert = this.zugriff.Text(d, name);
                 if (wert is not null)
                 {
                     p.Zusatzangaben.Add(new Merkmal(bezeichnung, wert));
@@ -921,59 +920,59 @@ public static class CiiLeser
 
         private void Positionsabrechnung(Position p, XElement? s)
         {
-            XElement? st = this.gs.Element(s, "ram:ApplicableTradeTax");
-            this.gs.Text(st, "ram:TypeCode");
+            XElement? st = this.zugriff.Element(s, "ram:ApplicableTradeTax");
+            this.zugriff.Text(st, "ram:TypeCode");
             // A missing category becomes S, as in the header taxes.
-            p.SteuerKategorie = this.gs.Text(st, "ram:CategoryCode") ?? "S";
-            p.SteuerSatz = this.gs.Dezimal(st, "ram:RateApplicablePercent");
-            string? grund = this.gs.Text(st, "ram:ExemptionReason");
+            p.SteuerKategorie = this.zugriff.Text(st, "ram:CategoryCode") ?? "S";
+            p.SteuerSatz = this.zugriff.Dezimal(st, "ram:RateApplicablePercent");
+            string? grund = this.zugriff.Text(st, "ram:ExemptionReason");
             if (grund is not null)
             {
                 p.Zusatzangaben.Add(new Merkmal("Steuerbefreiungsgrund", grund));
             }
 
-            string? code = this.gs.Text(st, "ram:ExemptionReasonCode");
+            string? code = this.zugriff.Text(st, "ram:ExemptionReasonCode");
             if (code is not null)
             {
                 p.Zusatzangaben.Add(new Merkmal("Steuerbefreiungscode", code));
             }
 
-            XElement? zeitraum = this.gs.Element(s, "ram:BillingSpecifiedPeriod");
-            p.ZeitraumVon = this.Datum(this.gs.Element(zeitraum, "ram:StartDateTime"));
-            p.ZeitraumBis = this.Datum(this.gs.Element(zeitraum, "ram:EndDateTime"));
-            foreach (XElement e in this.gs.Elemente(s, "ram:SpecifiedTradeAllowanceCharge"))
+            XElement? zeitraum = this.zugriff.Element(s, "ram:BillingSpecifiedPeriod");
+            p.ZeitraumVon = this.Datum(this.zugriff.Element(zeitraum, "ram:StartDateTime"));
+            p.ZeitraumBis = this.Datum(this.zugriff.Element(zeitraum, "ram:EndDateTime"));
+            foreach (XElement e in this.zugriff.Elemente(s, "ram:SpecifiedTradeAllowanceCharge"))
             {
                 p.ZuAbschlaege.Add(this.ZuAbschlag(e));
             }
 
             // Logistics charges are always added as surcharges.
-            foreach (XElement e in this.gs.Elemente(s, "ram:SpecifiedLogisticsServiceCharge"))
+            foreach (XElement e in this.zugriff.Elemente(s, "ram:SpecifiedLogisticsServiceCharge"))
             {
-                var zasz = new ZuAbschlag()
+                var zuschlag = new ZuAbschlag()
                 {
-                    IstZuschlag = true, Betrag = this.gs.Dezimal(e, "ram:AppliedAmount") ?? 0m,
-                    Grund = this.gs.Text(e, "ram:Description")
+                    IstZuschlag = true, Betrag = this.zugriff.Dezimal(e, "ram:AppliedAmount") ?? 0m,
+                    Grund = this.zugriff.Text(e, "ram:Description")
                 };
-                XElement? el = this.gs.Element(e, "ram:AppliedTradeTax");
-                this.gs.Text(el, "ram:TypeCode");
-                zasz.SteuerKategorie = this.gs.Text(el, "ram:CategoryCode");
-                zasz.SteuerSatz = this.gs.Dezimal(el, "ram:RateApplicablePercent");
-                p.ZuAbschlaege.Add(zasz);
+                XElement? el = this.zugriff.Element(e, "ram:AppliedTradeTax");
+                this.zugriff.Text(el, "ram:TypeCode");
+                zuschlag.SteuerKategorie = this.zugriff.Text(el, "ram:CategoryCode");
+                zuschlag.SteuerSatz = this.zugriff.Dezimal(el, "ram:RateApplicablePercent");
+                p.ZuAbschlaege.Add(zuschlag);
             }
 
-            p.Betrag = this.gs.Dezimal(s, "ram:SpecifiedTradeSettlementLineMonetarySummation/ram:LineTotalAmount") ?? 0m;
-            foreach (XElement v in this.gs.Elemente(s, "ram:AdditionalReferencedDocument"))
+            p.Betrag = this.zugriff.Dezimal(s, "ram:SpecifiedTradeSettlementLineMonetarySummation/ram:LineTotalAmount") ?? 0m;
+            foreach (XElement v in this.zugriff.Elemente(s, "ram:AdditionalReferencedDocument"))
             {
                 // Only the first type 130 reference is taken. Later ones are still read for their
                 // type code.
-                if (this.gs.Text(v, "ram:TypeCode") == "130" && p.Objektkennung is null)
+                if (this.zugriff.Text(v, "ram:TypeCode") == "130" && p.Objektkennung is null)
                 {
                     p.Objektkennung = this.Objektkennung(v);
                 }
             }
 
-            p.Kontierung = this.gs.Text(s, "ram:ReceivableSpecifiedTradeAccountingAccount/ram:ID");
-            string? endempfaenger = this.ParteiText(this.gs.Element(s, "ram:InvoiceeTradeParty"));
+            p.Kontierung = this.zugriff.Text(s, "ram:ReceivableSpecifiedTradeAccountingAccount/ram:ID");
+            string? endempfaenger = this.ParteiText(this.zugriff.Element(s, "ram:InvoiceeTradeParty"));
             if (endempfaenger is not null)
             {
                 p.Zusatzangaben.Add(new Merkmal("Rechnungsempfänger", endempfaenger));
@@ -1000,7 +999,7 @@ public static class CiiLeser
             }
 
             // Marked before the checks, so empty or unreadable values also count as read.
-            this.gs.Markiere(f, false);
+            this.zugriff.Markiere(f, false);
             string? wert = Leer(f.Value);
             if (wert is null)
             {
@@ -1015,7 +1014,7 @@ public static class CiiLeser
                 return datum;
             }
 
-            this.gt.LeserHinweise.Add($"Datum im unbekannten Format: {wert}");
+            this.rechnung.LeserHinweise.Add($"Datum im unbekannten Format: {wert}");
             return null;
         }
 
