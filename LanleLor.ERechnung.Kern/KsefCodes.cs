@@ -56,12 +56,12 @@ internal static class KsefCodes
     {
         // A null code becomes an empty key so the lookup still runs. An empty or whitespace code
         // yields 380 with no hint, not a hint with an empty code after the colon.
-        var schlüssel = code?.Trim() ?? "";
+        var schluessel = code?.Trim() ?? "";
         // Rechnungsarten ignores case, so "kor" finds the KOR entry. The hint for an unknown code
         // still shows the trimmed input in its original case.
-        return Rechnungsarten.TryGetValue(schlüssel, out var art)
+        return Rechnungsarten.TryGetValue(schluessel, out var art)
             ? art
-            : new Rechnungsart("380", "Rechnung", schlüssel.Length == 0 ? null : $"Rechnungsart laut KSeF: {schlüssel}");
+            : new Rechnungsart("380", "Rechnung", schluessel.Length == 0 ? null : $"Rechnungsart laut KSeF: {schluessel}");
     }
 
     /// <summary>
@@ -323,16 +323,16 @@ internal static class KsefCodes
     public static string? Einheit(string? text)
     {
         // Null, empty and whitespace-only units all return null, not an empty string.
-        var schlüssel = text?.Trim();
-        if (string.IsNullOrEmpty(schlüssel))
+        var schluessel = text?.Trim();
+        if (string.IsNullOrEmpty(schluessel))
         {
             return null;
         }
 
         // Trailing dots and spaces are dropped for matching only, so "szt." finds "szt" and "usł."
-        // counts as a service. The unknown fallback returns schlüssel, so "Stk." comes back with
+        // counts as a service. The unknown fallback returns schluessel, so "Stk." comes back with
         // its dot.
-        var vergleich = schlüssel.TrimEnd('.', ' ').ToLowerInvariant();
+        var vergleich = schluessel.TrimEnd('.', ' ').ToLowerInvariant();
         if (EinheitenTabelle.TryGetValue(vergleich, out var code))
         {
             return code;
@@ -340,7 +340,7 @@ internal static class KsefCodes
 
         // Service words are checked only after the table misses. They yield the German word
         // "Leistung", not a Recommendation 20 code.
-        return vergleich is "usł" or "usl" or "usługa" or "usluga" or "usługi" ? "Leistung" : schlüssel;
+        return vergleich is "usł" or "usl" or "usługa" or "usluga" or "usługi" ? "Leistung" : schluessel;
     }
 
     /// <summary>
@@ -349,19 +349,19 @@ internal static class KsefCodes
     /// </summary>
     public static string Zeiteinheit(string? text, long anzahl)
     {
-        var schlüssel = text?.Trim() ?? "";
+        var schluessel = text?.Trim() ?? "";
         // Only exactly 1 counts as singular. Zero and negative counts get the plural, e.g. 0 →
         // "Tage".
         var singular = anzahl == 1;
         // The Polish form does not decide the number: "dni" with anzahl 1 still gives "Tag".
         // Unknown text is returned trimmed but in its original case.
-        return schlüssel.ToLowerInvariant() switch
+        return schluessel.ToLowerInvariant() switch
         {
             "dzień" or "dzien" or "dni" or "dzień roboczy" => singular ? "Tag" : "Tage",
             "tydzień" or "tydzien" or "tygodni" or "tygodnie" => singular ? "Woche" : "Wochen",
             "miesiąc" or "miesiac" or "miesiące" or "miesięcy" => singular ? "Monat" : "Monate",
             "rok" or "lat" or "lata" => singular ? "Jahr" : "Jahre",
-            _ => schlüssel
+            _ => schluessel
         };
     }
 
@@ -371,16 +371,16 @@ internal static class KsefCodes
     /// </summary>
     public static string Startereignis(string? text)
     {
-        var schlüssel = text?.Trim() ?? "";
+        var schluessel = text?.Trim() ?? "";
         // Only the ends are trimmed and case is ignored. Phrases with doubled inner spaces or
         // other wording come back as given.
-        return schlüssel.ToLowerInvariant() switch
+        return schluessel.ToLowerInvariant() switch
         {
             "otrzymanie faktury" or "data otrzymania faktury" => "Erhalt der Rechnung",
             "wystawienie faktury" or "data wystawienia faktury" or "data wystawienia" => "Rechnungsdatum",
             "dostawa" or "dostawa towaru" or "dostawa towarów" or "data dostawy" => "Lieferung",
             "odbiór" or "odbiór towaru" => "Abnahme",
-            _ => schlüssel
+            _ => schluessel
         };
     }
 

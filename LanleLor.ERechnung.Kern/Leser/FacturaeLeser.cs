@@ -174,7 +174,7 @@ public static partial class FacturaeLeser
                 ?? _z.Text(kopf, "Batch/InvoiceCurrencyCode")
                 ?? "EUR"; // In Facturae ist EUR der Normalfall.
             // The header's SchemaVersion wins over the version found in the root namespace.
-            string? schemaversion = _z.Text(kopf, "SchemaVersion") ?? FacturaeLeser.VersionAusNamensraum(_namensraum);
+            string? schemaversion = _z.Text(kopf, "SchemaVersion") ?? VersionAusNamensraum(_namensraum);
             _re.Spezifikation = schemaversion is null ? "Facturae" : "Facturae " + schemaversion;
 
             Rechnungskopf(_z.Element(inv, "InvoiceHeader"), _z.Text(kopf, "InvoiceIssuerType"));
@@ -250,14 +250,14 @@ public static partial class FacturaeLeser
 
             string? grund = _z.Text(k, "ReasonCode");
             string? text = _z.Text(k, "ReasonDescription");
-            string auflösung = FacturaeCodes.Korrekturgrund(grund);
+            string aufloesung = FacturaeCodes.Korrekturgrund(grund);
             // If the code lookup yields a non-empty text different from the code, that text is
             // shown. Otherwise the free description is shown, or failing that the code. The "(Code
             // …)" suffix is added whenever the lookup result differs from the code, including when
             // it is empty.
             if (grund is not null || text is not null)
-                zeilen.Add("Grund der Berichtigung: " + (auflösung.Length > 0 && auflösung != grund ? auflösung : text ?? grund)
-                           + (grund is not null && auflösung != grund ? " (Code " + grund + ")" : ""));
+                zeilen.Add("Grund der Berichtigung: " + (aufloesung.Length > 0 && aufloesung != grund ? aufloesung : text ?? grund)
+                           + (grund is not null && aufloesung != grund ? " (Code " + grund + ")" : ""));
 
             string? weiterer = _z.Text(k, "AdditionalReasonDescription");
             if (weiterer is not null) zeilen.Add(weiterer);
@@ -629,10 +629,9 @@ public static partial class FacturaeLeser
         {
             foreach (SteuerAngabe t in ausgang)
             {
-                Ereignis? doppel;
                 // An exemption event recorded for the same tax type and rate by a position takes
                 // precedence over the event of the whole invoice.
-                Ereignis? ereignis = (_ereignisse.TryGetValue((t.Typ, t.Satz), out doppel) ? doppel : null)
+                Ereignis? ereignis = (_ereignisse.TryGetValue((t.Typ, t.Satz), out Ereignis? doppel) ? doppel : null)
                     ?? _ereignisRechnung;
 
                 (string kat, string? befreiungsgrund) = Kategorie(t.Typ, t.Satz, ereignis);
@@ -655,7 +654,7 @@ public static partial class FacturaeLeser
                         Satz = t.Zuschlag,
                         Basis = t.Basis,
                         Betrag = t.ZuschlagBetrag ?? 0,
-                        Steuerart = "Recargo de equivalencia (Ausgleichszuschlag)",
+                        Steuerart = FacturaeCodes.Ausgleichszuschlag,
                     });
             }
         }
@@ -1195,9 +1194,9 @@ public static partial class FacturaeLeser
                         _z.Meldungen.Add($"Die gepackte Anlage „{e.Name}“ ist zu groß und wurde nicht entpackt.");
                         break;
                     }
-                    using Stream schreiben = e.Open();
+                    using Stream quelle = e.Open();
                     using MemoryStream speicher = new();
-                    schreiben.CopyTo(speicher);
+                    quelle.CopyTo(speicher);
                     liste.Add((e.Name, speicher.ToArray()));
                 }
             }

@@ -143,18 +143,18 @@ public static class FatturaPaLeser
     /// </summary>
     private static XElement Lokal(XElement e)
     {
-        XElement hülse = new(e.Name.LocalName);
+        XElement huelle = new(e.Name.LocalName);
         foreach (XAttribute a in e.Attributes().Where(a => !a.IsNamespaceDeclaration && a.Name.Namespace == XNamespace.None))
-            hülse.SetAttributeValue(a.Name, a.Value);
+            huelle.SetAttributeValue(a.Name, a.Value);
         // Only elements and text are copied. Comments and processing instructions are dropped, and
         // CDATA becomes plain text.
         foreach (XNode k in e.Nodes())
             switch (k)
             {
-                case XElement kind: hülse.Add(Lokal(kind)); break;
-                case XText t: hülse.Add(new XText(t)); break;
+                case XElement kind: huelle.Add(Lokal(kind)); break;
+                case XText t: huelle.Add(new XText(t)); break;
             }
-        return hülse;
+        return huelle;
     }
 
     /// <summary>Eine Zusammenfassungszeile, ein <c>DatiRiepilogo</c>.</summary>
@@ -620,8 +620,7 @@ public static class FatturaPaLeser
                 decimal grundpreis = Rund(p.Menge * p.Preis);
                 foreach (XElement os in z.Elemente(dl, "ScontoMaggiorazione"))
                 {
-                    ZuAbschlag na = ScontoMaggiorazione(os, ref grundpreis, p.Menge);
-                    p.ZuAbschlaege.Add(na);
+                    p.ZuAbschlaege.Add(ScontoMaggiorazione(os, ref grundpreis, p.Menge));
                 }
                 p.Betrag = gesamt ?? grundpreis;
 
@@ -679,21 +678,21 @@ public static class FatturaPaLeser
         {
             List<string> bestellungen = [];
             List<string> vertraege = [];
-            var carrello = (
+            var gesammelt = (
                 cups: new List<string>(),
                 cigs: new List<string>(),
                 codes: new List<string>());
 
             foreach (XElement d in z.Elemente(gen, "DatiOrdineAcquisto"))
-                AuftragsVerweisX(d, bestellungen, null, true, ref carrello);
+                AuftragsVerweis(d, bestellungen, null, true, ref gesammelt);
             foreach (XElement d in z.Elemente(gen, "DatiContratto"))
-                AuftragsVerweisX(d, vertraege, null, false, ref carrello);
+                AuftragsVerweis(d, vertraege, null, false, ref gesammelt);
             foreach (XElement d in z.Elemente(gen, "DatiConvenzione"))
-                AuftragsVerweisX(d, null, "Vereinbarung (Convenzione)", false, ref carrello);
+                AuftragsVerweis(d, null, "Vereinbarung (Convenzione)", false, ref gesammelt);
 
-            List<string> wareneingänge = [];
+            List<string> wareneingaenge = [];
             foreach (XElement d in z.Elemente(gen, "DatiRicezione"))
-                AuftragsVerweisX(d, wareneingänge, null, false, ref carrello);
+                AuftragsVerweis(d, wareneingaenge, null, false, ref gesammelt);
 
             // Verknüpfte Rechnungen werden zu Vorgängerrechnungen.
             foreach (XElement d in z.Elemente(gen, "DatiFattureCollegate"))
@@ -707,7 +706,7 @@ public static class FatturaPaLeser
                 foreach (string sp in new[] { "CodiceCUP", "CodiceCIG" })
                 {
                     string? nummer = z.Text(d, sp);
-                    var ziel = sp == "CodiceCUP" ? carrello.cups : carrello.cigs;
+                    var ziel = sp == "CodiceCUP" ? gesammelt.cups : gesammelt.cigs;
                     if (nummer is not null && !ziel.Contains(nummer)) ziel.Add(nummer);
                 }
                 z.Text(d, "CodiceCommessaConvenzione");
@@ -724,9 +723,9 @@ public static class FatturaPaLeser
 
             r.Bestellnummer = bestellungen.Count == 0 ? null : string.Join(", ", bestellungen);
             r.Vertragsnummer = vertraege.Count == 0 ? null : string.Join(", ", vertraege);
-            r.Wareneingang = wareneingänge.Count == 0 ? null : string.Join(", ", wareneingänge);
-            r.Projektnummer = carrello.cups.Count == 0 ? null : string.Join(", ", carrello.cups);
-            r.Ausschreibung = carrello.cigs.Count == 0 ? null : string.Join(", ", carrello.cigs);
+            r.Wareneingang = wareneingaenge.Count == 0 ? null : string.Join(", ", wareneingaenge);
+            r.Projektnummer = gesammelt.cups.Count == 0 ? null : string.Join(", ", gesammelt.cups);
+            r.Ausschreibung = gesammelt.cigs.Count == 0 ? null : string.Join(", ", gesammelt.cigs);
 
             // DatiDDT, die Lieferscheine: Nummer und Datum je Lieferung.
             List<string> lieferavis = [];
@@ -869,8 +868,8 @@ public static class FatturaPaLeser
                 (betrag is { } b ? ": " + Format.Betrag(b, r.Waehrung) : "") + ".",
                 "Stempelsteuer"));
             // Without an amount there is only the note, and the totals are not adjusted.
-            if (betrag is not { } landen) return null;
-            return (landen, false);
+            if (betrag is not { } wert) return null;
+            return (wert, false);
         }
 
         private void Summen(XElement? dok, (decimal Betrag, bool VonUnsGesetzt)? bollo)
@@ -884,13 +883,13 @@ public static class FatturaPaLeser
             {
                 // Ist die Stempelsteuer im Gesamtbetrag enthalten, nicht aber in der Zusammenfassung,
                 // wird sie als nicht steuerbarer Zuschlag ergänzt.
-                decimal @as = n + ust;
+                decimal summe = n + ust;
                 // Example: netto 100, tax 22, stamp duty 2 and a file total of 124. The total is
                 // off by 2 from 122 but matches 122+2, so the stamp duty becomes a non-taxable
                 // line and netto becomes 102.
-                if (Math.Abs(b - @as) > Toleranz &&
-                    (Math.Abs(b - (@as + stempel.Betrag)) <= Toleranz ||
-                     rundung is decimal dr && Math.Abs(b - (@as + stempel.Betrag + dr)) <= Toleranz))
+                if (Math.Abs(b - summe) > Toleranz &&
+                    (Math.Abs(b - (summe + stempel.Betrag)) <= Toleranz ||
+                     rundung is decimal dr && Math.Abs(b - (summe + stempel.Betrag + dr)) <= Toleranz))
                 {
                     r.ZuAbschlaege.Add(new()
                     {
@@ -1040,8 +1039,8 @@ public static class FatturaPaLeser
                         string zeile = FatturaPaCodes.MitCode(form, FatturaPaCodes.Modalita);
                         if (!modalitaten.Contains(zeile)) modalitaten.Add(zeile);
                     }
-                    if (z.Text(d, "CodicePagamento") is { } usw && !verwendungen.Contains(usw))
-                        verwendungen.Add(usw);
+                    if (z.Text(d, "CodicePagamento") is { } zahlungscode && !verwendungen.Contains(zahlungscode))
+                        verwendungen.Add(zahlungscode);
 
                     DateOnly? wann = Datum(z.Text(d, "DataRiferimentoTerminiPagamento"));
                     if (z.Text(d, "GiorniTerminiPagamento") is { } tage)
@@ -1062,11 +1061,11 @@ public static class FatturaPaLeser
 
                     string? name = Verbinde(" ", z.Text(d, "TitoloQuietanzante"), z.Text(d, "NomeQuietanzante"), z.Text(d, "CognomeQuietanzante"));
                     string? steuer = z.Text(d, "CFQuietanzante");
-                    string? behörde = z.Text(d, "CodUfficioPostale");
+                    string? behoerde = z.Text(d, "CodUfficioPostale");
                     if (name is not null || steuer is not null)
                         nachfuelle.Add("Quittierender: " + Verbinde(", ", name, steuer));
-                    if (behörde is not null)
-                        nachfuelle.Add("Postamt " + behörde);
+                    if (behoerde is not null)
+                        nachfuelle.Add("Postamt " + behoerde);
                 }
             }
 
@@ -1087,10 +1086,10 @@ public static class FatturaPaLeser
                 // The amount of the first rate that has one stands for every alternative, since
                 // they differ by at most one cent.
                 decimal jeder = raten.First(x => x.Betrag is not null).Betrag!.Value;
-                string dem = Format.Betrag(jeder, r.Waehrung);
+                string betragText = Format.Betrag(jeder, r.Waehrung);
                 teile.Add(wege.Count <= 1
-                    ? "Zahlung wahlweise auf eines der angegebenen Konten (je " + dem + ")"
-                    : "Zahlung wahlweise per " + string.Join(" oder ", wege) + " (je " + dem + ")");
+                    ? "Zahlung wahlweise auf eines der angegebenen Konten (je " + betragText + ")"
+                    : "Zahlung wahlweise per " + string.Join(" oder ", wege) + " (je " + betragText + ")");
             }
             else if (raten.Count > 1)
                 for (int i = 0; i < raten.Count; i++)
@@ -1365,9 +1364,9 @@ public static class FatturaPaLeser
                     : null;
                 // Lines with the same category, rate and exemption text are merged into one tax
                 // line.
-                var schlüssel = (kategorie, relevante, grund);
-                steuern.TryGetValue(schlüssel, out (decimal Netto, decimal Steuer, string? Grund) b);
-                steuern[schlüssel] = (b.Netto + netto, b.Steuer + steuer.Value, grund);
+                var schluessel = (kategorie, relevante, grund);
+                steuern.TryGetValue(schluessel, out (decimal Netto, decimal Steuer, string? Grund) b);
+                steuern[schluessel] = (b.Netto + netto, b.Steuer + steuer.Value, grund);
                 endsumme += brutto;
             }
             foreach (KeyValuePair<(string Kategorie, decimal? Satz, string? Befreiungsgrund), (decimal Netto, decimal Steuer, string? Grund)> ze in steuern)
@@ -1430,7 +1429,7 @@ public static class FatturaPaLeser
         /// Auftrags- oder Vereinbarungscode an die gesammelten Codes. Bei Bestellungen bekommen die genannten
         /// Zeilen die Bestellposition.
         /// </summary>
-        private void AuftragsVerweisX(XElement e, List<string>? ziel, string? hinweisName, bool bestellposition,
+        private void AuftragsVerweis(XElement e, List<string>? ziel, string? hinweisName, bool bestellposition,
             ref (List<string> cups, List<string> cigs, List<string> codes) a)
         {
             string? nummer = z.Text(e, "IdDocumento");
@@ -1456,10 +1455,10 @@ public static class FatturaPaLeser
             if (z.Text(e, "CodiceCUP") is { } cup && !a.cups.Contains(cup)) a.cups.Add(cup);
             if (z.Text(e, "CodiceCIG") is { } cig && !a.cigs.Contains(cig)) a.cigs.Add(cig);
             // Each code gets a note only the first time it appears in the invoice.
-            if (z.Text(e, "CodiceCommessaConvenzione") is { } código && !a.codes.Contains(código))
+            if (z.Text(e, "CodiceCommessaConvenzione") is { } code && !a.codes.Contains(code))
             {
-                a.codes.Add(código);
-                r.Hinweise.Add(new("Auftrags- oder Vereinbarungscode: " + código, "Referenz"));
+                a.codes.Add(code);
+                r.Hinweise.Add(new("Auftrags- oder Vereinbarungscode: " + code, "Referenz"));
             }
         }
     }

@@ -263,19 +263,19 @@ public static class KsefLeser
 			}
 			if (xml.Text(a, "f:P_16") == "1")
 			{
-				H("Kassenmethode (metoda kasowa)", "Vermerk");
+				H(KsefCodes.KassenMethode, "Vermerk");
 			}
 			if (xml.Text(a, "f:P_17") == "1")
 			{
-				H("Selbstfakturierung (samofakturowanie)", "Vermerk");
+				H(KsefCodes.Selbstfakturierung, "Vermerk");
 			}
 			if (xml.Text(a, "f:P_18") == "1")
 			{
-				H("Steuerschuldnerschaft des Leistungsempfängers (odwrotne obciążenie)", "Vermerk");
+				H(KsefCodes.Steuerschuldumkehr, "Vermerk");
 			}
 			if (xml.Text(a, "f:P_18A") == "1")
 			{
-				H("Mechanismus der geteilten Zahlung (mechanizm podzielonej płatności, MPP / Split Payment)",
+				H(KsefCodes.GeteilteZahlung,
 					"Vermerk");
 			}
 			// Steuerbefreiung; P_19N: bewusst keine Steuerbefreiung.
@@ -308,7 +308,7 @@ public static class KsefLeser
 
 			if (xml.Text(a, "f:P_23") == "1")
 			{
-				H("Vereinfachtes Verfahren beim Dreiecksgeschäft durch den zweiten Unternehmer in der Reihe (Art. 135, 136 UStG-PL)",
+				H(KsefCodes.Dreiecksgeschaeft,
 					"Vermerk");
 			}
 
@@ -321,21 +321,21 @@ public static class KsefLeser
 				List<string> art = [];
 				if (xml.Text(marge, "f:P_PMarzy_2") == "1")
 				{
-					art.Add("Margenbesteuerung für Reiseleistungen (Art. 119 UStG-PL)");
+					art.Add(KsefCodes.MargeReisen);
 				}
 				if (xml.Text(marge, "f:P_PMarzy_3_1") == "1")
 				{
-					art.Add("Margenbesteuerung für gebrauchte Gegenstände (Art. 120 UStG-PL)");
+					art.Add(KsefCodes.MargeGebraucht);
 				}
 				if (xml.Text(marge, "f:P_PMarzy_3_2") == "1")
 				{
-					art.Add("Margenbesteuerung für Kunstgegenstände (Art. 120 UStG-PL)");
+					art.Add(KsefCodes.MargeKunst);
 				}
 				if (xml.Text(marge, "f:P_PMarzy_3_3") == "1")
 				{
-					art.Add("Margenbesteuerung für Sammlerstücke und Antiquitäten (Art. 120 UStG-PL)");
+					art.Add(KsefCodes.MargeSammlung);
 				}
-				H(art.Count > 0 ? string.Join("\n", art) : "Margenbesteuerung (Art. 119, 120 UStG-PL)",
+				H(art.Count > 0 ? string.Join("\n", art) : KsefCodes.MargeAllgemein,
 					"Margenbesteuerung");
 			}
 		}
@@ -353,11 +353,11 @@ public static class KsefLeser
 			xml.Text(n, "f:P_22N");
 			if (xml.Text(n, "f:P_22") == "1")
 			{
-				H("Innergemeinschaftliche Lieferung neuer Beförderungsmittel", "Vermerk");
+				H(KsefCodes.NeueFahrzeuge, "Vermerk");
 			}
 			if (xml.Text(n, "f:P_42_5") == "1")
 			{
-				H("Pflicht nach Art. 42 Abs. 5 UStG-PL (neue Beförderungsmittel)", "Vermerk");
+				H(KsefCodes.NeueFahrzeugePflicht, "Vermerk");
 			}
 			(string, string)[] felder =
 			[
@@ -771,7 +771,7 @@ public static class KsefLeser
 				new("f:P_13_8", "", "O", [], "Lieferungen und Leistungen außerhalb Polens, nicht steuerbar (np)", false),
 				new("f:P_13_9", "", "O", [], "Dienstleistungen nach Art. 100 Abs. 1 Nr. 4 UStG-PL, im Inland nicht steuerbar (np)", false),
 				new("f:P_13_10", "", "AE", [], "Steuerschuldner ist der Käufer (odwrotne obciążenie)", false),
-				new("f:P_13_11", "", "E", [], "Margenbesteuerung (Art. 119, 120 UStG-PL)", false),
+				new("f:P_13_11", "", "E", [], KsefCodes.MargeAllgemein, false),
 			];
 
 			decimal? netto = null, steuer = null, steuerPln = null;
@@ -881,11 +881,11 @@ public static class KsefLeser
 		/// <param name="steuerzeilen">Steuerzeilen.</param>
 		void Positionen(XElement fa, List<Steuerzeile> steuerzeilen)
 		{
-			List<XElement> wierszer = xml.Elemente(fa, "f:FaWiersz").ToList();
+			List<XElement> zeilen = xml.Elemente(fa, "f:FaWiersz").ToList();
 			bool nettoFehlt = false;
 			bool betragFehlt = false;
 
-			foreach (XElement w in wierszer)
+			foreach (XElement w in zeilen)
 			{
 				(Position p, bool brutto, bool hatBetrag) = Position(w, steuerzeilen);
 				nettoFehlt |= brutto;
@@ -922,7 +922,7 @@ public static class KsefLeser
 				ArtikelnrVerkaeufer = xml.Text(e, "f:Indeks")
 			};
 			xml.Text(e, "f:UU_ID");
-			if (xml.Text(e, "f:P_6A") is { } druck && Datum(druck) is { } lieferdatum)
+			if (xml.Text(e, "f:P_6A") is { } text && Datum(text) is { } lieferdatum)
 			{
 				p.Zusatzangaben.Add(new("Lieferdatum", Format.Datum(lieferdatum)));
 			}
@@ -1123,9 +1123,9 @@ public static class KsefLeser
 			s.Brutto = xml.Dezimal(fa, "f:P_15");
 
 			// Belastungen und Abzüge.
-			XElement? raw = xml.Element(fa, "f:Rozliczenie");
+			XElement? abrechnung = xml.Element(fa, "f:Rozliczenie");
 			decimal belastungen = 0, abzuege = 0;
-			foreach (XElement b in xml.Elemente(raw, "f:Obciazenia").ToList())
+			foreach (XElement b in xml.Elemente(abrechnung, "f:Obciazenia").ToList())
 			{
 				decimal betrag = xml.Dezimal(b, "f:Kwota") ?? 0;
 				string? grund = xml.Text(b, "f:Powod");
@@ -1135,7 +1135,7 @@ public static class KsefLeser
 					r.Drittzahlungen.Add(new("Belastung", betrag, grund == null ? "Belastung" : "Belastung: " + grund));
 				}
 			}
-			foreach (XElement a in xml.Elemente(raw, "f:Odliczenia").ToList())
+			foreach (XElement a in xml.Elemente(abrechnung, "f:Odliczenia").ToList())
 			{
 				decimal betrag = xml.Dezimal(a, "f:Kwota") ?? 0;
 				string? grund = xml.Text(a, "f:Powod");
@@ -1145,10 +1145,10 @@ public static class KsefLeser
 					r.Drittzahlungen.Add(new("Abzug", -betrag, grund == null ? "Abzug" : "Abzug: " + grund));
 				}
 			}
-			xml.Dezimal(raw, "f:SumaObciazen");
-			xml.Dezimal(raw, "f:SumaOdliczen");
-			decimal? doZaplaty = xml.Dezimal(raw, "f:DoZaplaty");
-			decimal? doRozliczenia = xml.Dezimal(raw, "f:DoRozliczenia");
+			xml.Dezimal(abrechnung, "f:SumaObciazen");
+			xml.Dezimal(abrechnung, "f:SumaOdliczen");
+			decimal? doZaplaty = xml.Dezimal(abrechnung, "f:DoZaplaty");
+			decimal? doRozliczenia = xml.Dezimal(abrechnung, "f:DoRozliczenia");
 
 			// Zahlung.
 			decimal? vorausgezahlt = Zahlung(xml.Element(fa, "f:Platnosc"), s.Brutto);
@@ -1315,10 +1315,7 @@ public static class KsefLeser
 			string? beschreibung = xml.Text(b, "f:OpisPlatnosci");
 			if (form != null)
 			{
-				(string, string) info = KsefCodes.Zahlungsform(form);
-				string? code = info.Item1;
-				string? text = info.Item2;
-				artCode = code;
+				(artCode, string text) = KsefCodes.Zahlungsform(form);
 				return text;
 			}
 			if (andere || beschreibung != null)
@@ -1582,7 +1579,6 @@ public static class KsefLeser
 					kenn.Add("Verbrauchsteuer " + B(v));
 				}
 				kenn.Add(xml.Text(w, "f:P_12Z_Zal_15") == "1" ? "Anlage 15" : null);
-				List<string?> teile = kenn;
 				xml.Text(w, "f:UU_IDZ");
 				string? satzText;
 				if (steuersatz != null)
@@ -1603,7 +1599,7 @@ public static class KsefLeser
 					netto == null ? null : "netto " + B(netto.Value),
 					steuer == null ? null : "Steuer " + B(steuer.Value),
 					satzText,
-					Verbinde(", ", teile.ToArray()),
+					Verbinde(", ", kenn.ToArray()),
 					stornoW ? "Stand vor der Korrektur" : null);
 				if (zeile != null)
 				{

@@ -112,15 +112,15 @@ public static partial class UblLeser
             rechnung.Bestellnummer = zugriff.Text(bestellung, "cbc:ID");
             rechnung.Auftragsnummer = zugriff.Text(bestellung, "cbc:SalesOrderID");
 
-            foreach (var vorgänger in zugriff.Elemente(Wurzel, "cac:BillingReference/cac:InvoiceDocumentReference"))
+            foreach (var vorgaenger in zugriff.Elemente(Wurzel, "cac:BillingReference/cac:InvoiceDocumentReference"))
             {
-                string? nr = zugriff.Text(vorgänger, "cbc:ID");
-                var datum = Datum(vorgänger, "cbc:IssueDate");
+                string? nr = zugriff.Text(vorgaenger, "cbc:ID");
+                var datum = Datum(vorgaenger, "cbc:IssueDate");
                 // A reference needs a number or a date, and a missing number becomes an empty
                 // string. The UUID note below is written either way.
                 if (nr != null || datum != null)
                     rechnung.Vorgaengerrechnungen.Add(new Referenz(nr ?? "", datum));
-                Notiz(rechnung, "UUID der Vorgängerrechnung", zugriff.Text(vorgänger, "cbc:UUID"));
+                Notiz(rechnung, "UUID der Vorgängerrechnung", zugriff.Text(vorgaenger, "cbc:UUID"));
             }
 
             Notiz(rechnung, "Grund der Korrektur (Antwortcode)", zugriff.Text(Wurzel, "cac:DiscrepancyResponse/cbc:ResponseCode"));
@@ -154,7 +154,7 @@ public static partial class UblLeser
                 rechnung.Anhaenge.Add(LiesAnhang(verweis));
             }
 
-            // '25. GLÄUBIGER-ID'. Die Kennung des Zahlungsempfängers wird als Gläubiger-ID erkannt; unter UBL
+            // Die Kennung des Zahlungsempfängers wird als Gläubiger-ID erkannt; unter UBL
             // eine mit 'SEPA' beschriftete Kennung, wenn der Zahlungsempfänger eine eigene Rolle hat.
             string? glaeubiger = null;
             // The seller is read before the payee, and both fill glaeubiger with ??=, so a
@@ -162,8 +162,8 @@ public static partial class UblLeser
             // representative pass null, so SEPA-labelled IDs there stay in Kennungen.
             rechnung.Verkaeufer = LiesPartei(zugriff.Element(Wurzel, "cac:AccountingSupplierParty/cac:Party"), g => glaeubiger ??= g);
             rechnung.Kaeufer = LiesPartei(zugriff.Element(Wurzel, "cac:AccountingCustomerParty/cac:Party"), null);
-            if (zugriff.Element(Wurzel, "cac:PayeeParty") is { } zahlungsempfänger)
-                rechnung.Zahlungsempfaenger = LiesPartei(zahlungsempfänger, g => glaeubiger ??= g);
+            if (zugriff.Element(Wurzel, "cac:PayeeParty") is { } zahlungsempfaenger)
+                rechnung.Zahlungsempfaenger = LiesPartei(zahlungsempfaenger, g => glaeubiger ??= g);
             if (zugriff.Element(Wurzel, "cac:TaxRepresentativeParty") is { } steuervertreter)
                 rechnung.Steuervertreter = LiesPartei(steuervertreter, null);
 
@@ -338,7 +338,7 @@ public static partial class UblLeser
                 // SEPA-labelled IDs are pulled out of Kennungen only when the caller passes
                 // glaeubigerId. The scheme test ignores case.
                 if (glaeubigerId != null && string.Equals(schema, "SEPA", StringComparison.OrdinalIgnoreCase))
-                    glaeubigerId(nummer);                   // '25. GLÄUBIGER-ID'
+                    glaeubigerId(nummer);
                 else partei.Kennungen.Add(new Kennung(nummer, schema));
             }
             // Der Branchencode steht vor dem Klartext, der ihn beschriftet.
@@ -711,15 +711,15 @@ public static partial class UblLeser
             string grund = string.Join(' ', new[] { zugriff.Text(steuer, "cbc:TaxExemptionReasonCode"), zugriff.Text(steuer, "cbc:TaxExemptionReason") }.Where(t => t != null));
             Zusatz(p, "Steuerbefreiung", grund.Length == 0 ? null : grund);
             // Weitere Steuerkategorien der Position werden als Zusatzangabe geführt.
-            foreach (var zusätzlich in zugriff.Elemente(artikel, "cac:ClassifiedTaxCategory").Skip(1))
+            foreach (var zusaetzlich in zugriff.Elemente(artikel, "cac:ClassifiedTaxCategory").Skip(1))
             {
                 // Every ClassifiedTaxCategory except the first becomes a text entry here.
-                decimal? prozent = zugriff.Dezimal(zusätzlich, "cbc:Percent");
+                decimal? prozent = zugriff.Dezimal(zusaetzlich, "cbc:Percent");
                 Zusatz(p, "Weitere Steuer", string.Join(' ', new[]
                 {
-                    zugriff.Text(zusätzlich, "cbc:ID"),
+                    zugriff.Text(zusaetzlich, "cbc:ID"),
                     prozent is { } v ? Format.Prozent(v) : null,
-                    zugriff.Text(zusätzlich, "cac:TaxScheme/cbc:ID") is { } schema ? "(" + Codes.Steuerart(schema) + ")" : null,
+                    zugriff.Text(zusaetzlich, "cac:TaxScheme/cbc:ID") is { } schema ? "(" + Codes.Steuerart(schema) + ")" : null,
                 }.Where(t => t != null)));
             }
 
