@@ -567,7 +567,7 @@ public partial class HauptFenster : Window
     /// directory.
     /// </summary>
     private static string EigenerPfad() =>
-        Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "LanleLor.ERechnung.Viewer.exe");
+        Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, OeffnenMit.ExeName);
 
     private void Ueber_Click(object sender, RoutedEventArgs e)
     {

@@ -55,10 +55,10 @@ internal sealed class OeffnenMit
         // Pro Endung die Programmkennung unter OpenWithProgids, ohne den Standardwert der Endung zu berühren.
         foreach (string endung in Endungen)
         {
-            using RegistryKey kz = _classes.CreateSubKey($@"{endung}\OpenWithProgids")!;
+            using RegistryKey progIds = _classes.CreateSubKey($@"{endung}\OpenWithProgids")!;
             // Only the value name matters under OpenWithProgids, so the value is stored with kind
             // None and no data.
-            kz.SetValue(ProgId, Array.Empty<byte>(), RegistryValueKind.None);
+            progIds.SetValue(ProgId, Array.Empty<byte>(), RegistryValueKind.None);
         }
 
         Benachrichtigen();
@@ -73,10 +73,10 @@ internal sealed class OeffnenMit
         _classes.DeleteSubKeyTree(ProgId, throwOnMissingSubKey: false);
         foreach (string endung in Endungen)
         {
-            using RegistryKey? kz = _classes.OpenSubKey($@"{endung}\OpenWithProgids", writable: true);
+            using RegistryKey? progIds = _classes.OpenSubKey($@"{endung}\OpenWithProgids", writable: true);
             // Only the own value goes; the extension key and its OpenWithProgids key stay, even if
             // now empty.
-            kz?.DeleteValue(ProgId, throwOnMissingValue: false);
+            progIds?.DeleteValue(ProgId, throwOnMissingValue: false);
         }
 
         Benachrichtigen();

@@ -37,7 +37,7 @@ internal sealed class RechnungsAnsicht
     public RechnungsAnsicht(WebView2 web) => _web = web;
 
     /// <summary>Der lokale Pfad einer Datei, zu der die Ansicht navigieren wollte.</summary>
-    public event System.Action<string>? DateiAbgelegt;
+    public event Action<string>? DateiAbgelegt;
 
     /// <summary>Ist die WebView2-Laufzeit initialisiert?</summary>
     public bool Bereit => _web.CoreWebView2 is not null;
@@ -73,20 +73,20 @@ internal sealed class RechnungsAnsicht
         await _web.EnsureCoreWebView2Async(_umgebung);
 
         CoreWebView2 kern = _web.CoreWebView2;
-        CoreWebView2Settings e = kern.Settings;
+        CoreWebView2Settings einstellungen = kern.Settings;
         // Die Darstellung läuft ohne Skript.
-        e.IsScriptEnabled = false;
-        e.AreDevToolsEnabled = false;
-        e.IsStatusBarEnabled = false;
-        e.IsWebMessageEnabled = false;
-        e.AreHostObjectsAllowed = false;
-        e.IsGeneralAutofillEnabled = false;
-        e.IsPasswordAutosaveEnabled = false;
-        e.IsReputationCheckingRequired = false;
-        e.AreBrowserAcceleratorKeysEnabled = false;
-        e.IsZoomControlEnabled = true;              // Zoomen bleibt erlaubt
-        e.IsBuiltInErrorPageEnabled = false;
-        e.IsSwipeNavigationEnabled = false;
+        einstellungen.IsScriptEnabled = false;
+        einstellungen.AreDevToolsEnabled = false;
+        einstellungen.IsStatusBarEnabled = false;
+        einstellungen.IsWebMessageEnabled = false;
+        einstellungen.AreHostObjectsAllowed = false;
+        einstellungen.IsGeneralAutofillEnabled = false;
+        einstellungen.IsPasswordAutosaveEnabled = false;
+        einstellungen.IsReputationCheckingRequired = false;
+        einstellungen.AreBrowserAcceleratorKeysEnabled = false;
+        einstellungen.IsZoomControlEnabled = true;              // Zoomen bleibt erlaubt
+        einstellungen.IsBuiltInErrorPageEnabled = false;
+        einstellungen.IsSwipeNavigationEnabled = false;
 
         // Anfragen an den eigenen Host beantwortet die Anwendung mit der aktuellen Darstellung.
         kern.AddWebResourceRequestedFilter(Host + "*",
@@ -95,12 +95,11 @@ internal sealed class RechnungsAnsicht
         // request is needed because a response reads its stream to the end.
         kern.WebResourceRequested += (_, e) =>
         {
-            CoreWebView2WebResourceResponse? antwort = e.Request.Uri.StartsWith(Host, StringComparison.Ordinal)
+            e.Response = e.Request.Uri.StartsWith(Host, StringComparison.Ordinal)
                 ? _umgebung.CreateWebResourceResponse(
                     new MemoryStream(_html, writable: false), 200, "OK",
                     "Content-Type: text/html; charset=utf-8\r\nCache-Control: no-store")
                 : _umgebung.CreateWebResourceResponse(null, 404, "Not Found", "");
-            e.Response = antwort;
         };
 
         kern.NavigationStarting += (_, e) =>

@@ -14,11 +14,11 @@ public partial class UeberFenster : Window
     {
         InitializeComponent();
 
-        Assembly versammlung = Assembly.GetExecutingAssembly();
-        string? version = versammlung.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
+        Assembly assembly = Assembly.GetExecutingAssembly();
+        string? version = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion.Split('+')[0]
-            ?? versammlung.GetName().Version?.ToString(3);
-        string? urheberrecht = versammlung.GetCustomAttribute<AssemblyCopyrightAttribute>()?.Copyright;
+            ?? assembly.GetName().Version?.ToString(3);
+        string? urheberrecht = assembly.GetCustomAttribute<AssemblyCopyrightAttribute>()?.Copyright;
         VersionText.Text = $"Version {version} · {urheberrecht}";
 
         Bedingungen.Text = Ressource("NUTZUNGSBEDINGUNGEN.md");

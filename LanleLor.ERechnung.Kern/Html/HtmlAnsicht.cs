@@ -65,16 +65,16 @@ public static partial class HtmlAnsicht
 
         // Only a profile text starting with "XRechnung" (case-sensitive) switches the
         // buyer-reference label.
-        HtmlAnsicht.Kopf(w, r, g.ProfilText.StartsWith("XRechnung", StringComparison.Ordinal));
-        HtmlAnsicht.Titel(w, r, rechnungsart);
-        HtmlAnsicht.Hinweise(w, r);
-        HtmlAnsicht.Positionen(w, r);
-        HtmlAnsicht.BelegZuAbschlaege(w, r);
-        HtmlAnsicht.SteuerUndSummen(w, r);
-        HtmlAnsicht.ZahlungsBlock(w, r);
-        HtmlAnsicht.WeitereAngaben(w, r);
-        HtmlAnsicht.AnhangListe(w, r);
-        HtmlAnsicht.Technik(w, g);
+        Kopf(w, r, g.ProfilText.StartsWith("XRechnung", StringComparison.Ordinal));
+        Titel(w, r, rechnungsart);
+        Hinweise(w, r);
+        Positionen(w, r);
+        BelegZuAbschlaege(w, r);
+        SteuerUndSummen(w, r);
+        ZahlungsBlock(w, r);
+        WeitereAngaben(w, r);
+        AnhangListe(w, r);
+        Technik(w, g);
 
         w.Roh("</main>\n</body>\n</html>\n");
         return w.ToString();
@@ -133,7 +133,7 @@ public static partial class HtmlAnsicht
             ("Bestellnummer", r.Bestellnummer),
             ("Auftragsnummer", r.Auftragsnummer),
             ("Vertragsnummer", r.Vertragsnummer),
-            ("Projekt", Verbinde(" ", r.Projektnummer, r.Projektname is null ? null : r.Projektname)),
+            ("Projekt", Verbinde(" ", r.Projektnummer, r.Projektname)),
             ("Lieferschein", r.Lieferavis),
             ("Wareneingang", r.Wareneingang),
             ("Ausschreibung / Los", r.Ausschreibung),
@@ -201,19 +201,19 @@ public static partial class HtmlAnsicht
         // Stapel mit Position und Tiefe vermeidet das – und bewahrt dabei die
         // Reihenfolge der Nummern: Kinder `1.1` und `1.2` stehen untereinander, nicht nach
         // allen anderen Ebenen-1-Positionen.
-        var zu = new Stack<(Position Position, int Tiefe)>();
+        var stapel = new Stack<(Position Position, int Tiefe)>();
         // Pushing in reverse puts the first position on top, so positions pop in file order. For
         // example, A(A1, A2), B is written as A, A1, A2, B.
         for (var i = r.Positionen.Count - 1; i >= 0; i--) {
-            zu.Push((r.Positionen[i], 0));
+            stapel.Push((r.Positionen[i], 0));
         }
-        while (zu.Count > 0) {
-            var (p, tiefe) = zu.Pop();
+        while (stapel.Count > 0) {
+            var (p, tiefe) = stapel.Pop();
             PositionsZeile(w, r, p, tiefe);
             // Children are pushed in reverse for the same reason, and they go on top of the
             // remaining siblings. That is why they appear directly under their parent.
             for (var i = p.Unterpositionen.Count - 1; i >= 0; i--) {
-                zu.Push((p.Unterpositionen[i], tiefe + 1));
+                stapel.Push((p.Unterpositionen[i], tiefe + 1));
             }
         }
 
@@ -280,7 +280,7 @@ public static partial class HtmlAnsicht
         w.Roh("<td class=\"zahl\">").Text(w.Preis(p.Preis)).Roh("</td>");
         w.Roh("<td class=\"zahl ust\"").Titel(Codes.Steuerkategorie(p.SteuerKategorie))
             .Roh(">").Text(SteuerKurz(p.SteuerKategorie, p.SteuerSatz)).Roh("</td>");
-        w.Roh($"<td class=\"zahl betrag\">").Text(w.Betrag(p.Betrag)).Roh("</td></tr>\n");
+        w.Roh("<td class=\"zahl betrag\">").Text(w.Betrag(p.Betrag)).Roh("</td></tr>\n");
     }
 
     private static void BelegZuAbschlaege(Schreiber w, Rechnung r)
@@ -404,16 +404,16 @@ public static partial class HtmlAnsicht
                                         z.ArtText != Codes.Zahlungsart(z.ArtCode) ? z.ArtText : null)),
             ("Verwendungszweck", z.Verwendungszweck)
         };
-        foreach (var ktc in z.Konten) {
+        foreach (var konto in z.Konten) {
             var wert = new StringBuilder();
-            if (ktc.Inhaber != null) {
-                wert.Append("Kontoinhaber: ").Append(ktc.Inhaber).Append('\n');
+            if (konto.Inhaber != null) {
+                wert.Append("Kontoinhaber: ").Append(konto.Inhaber).Append('\n');
             }
             // An account number that does not look like an IBAN is shown as given, under "Konto",
             // without grouping.
-            wert.Append(IstIban(ktc.Iban) ? "IBAN: " + Format.Iban(ktc.Iban) : "Konto: " + ktc.Iban);
-            if (ktc.Bic != null) {
-                wert.Append("\nBIC: ").Append(ktc.Bic);
+            wert.Append(IstIban(konto.Iban) ? "IBAN: " + Format.Iban(konto.Iban) : "Konto: " + konto.Iban);
+            if (konto.Bic != null) {
+                wert.Append("\nBIC: ").Append(konto.Bic);
             }
             zeilen.Add(("Bankverbindung", wert.ToString()));
         }
@@ -718,7 +718,7 @@ public static partial class HtmlAnsicht
 
     /// <summary>
     /// Decimal Math.Round rounds halves to even. For example, 1023 gives "1023 Byte", 2560 gives
-    /// 2.5, which becomes "2 KB", and 1572864 gives "1.5 MB" as formatted by Format.Menge.
+    /// 2.5, which becomes "2 KB", and 1572864 gives "1,5 MB" as formatted by Format.Menge.
     /// </summary>
     private static string Groesse(int bytes)
         => bytes < 1024 ? $"{bytes} Byte"

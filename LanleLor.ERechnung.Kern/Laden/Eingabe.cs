@@ -43,37 +43,37 @@ internal static class SignierteDatei
             throw new LadeFehler("Die signierte Datei ist zu oft verschachtelt.");
         }
 
-        var actual = daten;
+        var cmsDaten = daten;
         if (daten[0] != 0x30)
         {
             try
             {
                 // Any input not starting with 0x30 is taken as Base64 text. Whitespace is removed
                 // first because Base64 content is often wrapped across lines.
-                actual = Convert.FromBase64String(new string([.. Encoding.ASCII.GetString(daten).Where(c => !char.IsWhiteSpace(c))]));
+                cmsDaten = Convert.FromBase64String(new string([.. Encoding.ASCII.GetString(daten).Where(c => !char.IsWhiteSpace(c))]));
             }
             catch (FormatException e)
             {
-                throw new LadeFehler("Die Datei ist keine lesbare E-Rechnung. Unterstützt werden XRechnung, Peppol, ZUGFeRD/Factur-X (XML oder PDF), FatturaPA (auch signiert als .p7m), Facturae und KSeF.", e.Message, e);
+                throw new LadeFehler(RechnungLaden.MeldungUnbekannteDatei, e.Message, e);
             }
         }
-        var sigOverDecode = new SignedCms();
+        var cms = new SignedCms();
         try
         {
-            sigOverDecode.Decode(actual);
+            cms.Decode(cmsDaten);
         }
-        catch (Exception e) when (e is System.Security.Cryptography.CryptographicException or System.ArgumentException or InvalidOperationException)
+        catch (Exception e) when (e is System.Security.Cryptography.CryptographicException or ArgumentException or InvalidOperationException)
         {
             throw new LadeFehler("Die signierte Datei (.p7m) ist beschädigt und kann nicht gelesen werden.", e.Message, e);
         }
-        var inhalt = sigOverDecode.ContentInfo.Content;
+        var inhalt = cms.ContentInfo.Content;
         if (inhalt.Length == 0)
         {
             throw new LadeFehler("Die signierte Datei (.p7m) enthält keine Rechnung (abgesetzte Signatur ohne Inhalt).");
         }
         // This layer is checked before recursing, so every layer's signature is evaluated, not
         // just the innermost one.
-        var pruefung = Pruefe(sigOverDecode);
+        var pruefung = Pruefe(cms);
         // Nested signed files are unwrapped recursively. With MaxTiefe 3, depths 0 to 2 are read
         // and a third nested layer throws.
         var quelle = IstSigniert(inhalt) ? Entpacke(inhalt, erkenne, tiefe + 1) : erkenne(inhalt);
@@ -124,7 +124,7 @@ internal static class XmlSicher
 
     static XmlSicher()
     {
-        // FatturaPA ist ISO-8859-1; die Codepages-Kodierungen braucht der Lese­weg.
+        // FatturaPA ist ISO-8859-1; die Codepages-Kodierungen braucht der Leseweg.
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
     }
 
@@ -140,7 +140,7 @@ internal static class XmlSicher
 
     public static XDocument Lade(byte[] daten)
     {
-        // Der Tiefenanschlag läuft in einem eigenen Lese­weg, weil das DOM keinen
+        // Der Tiefenanschlag läuft in einem eigenen Leseweg, weil das DOM keinen
         // Tiefenanschlag kennt.
         PruefeTiefe(() => XmlReader.Create(new MemoryStream(daten, writable: false), Einstellungen()));
         using var strom = new MemoryStream(daten, writable: false);
@@ -153,8 +153,8 @@ internal static class XmlSicher
         // The text is parsed twice. The first pass only checks depth, and the second builds the
         // document.
         PruefeTiefe(() => XmlReader.Create(new StringReader(text), Einstellungen()));
-        using var textkasten = new StringReader(text);
-        using var xml = XmlReader.Create(textkasten, Einstellungen());
+        using var textLeser = new StringReader(text);
+        using var xml = XmlReader.Create(textLeser, Einstellungen());
         return Lies(xml);
     }
 
@@ -173,7 +173,7 @@ internal static class XmlSicher
                 }
             }
         }
-        catch (XmlException) { /* Die Syntax prüft der eigentliche Lese­weg. */ }
+        catch (XmlException) { /* Die Syntax prüft der eigentliche Leseweg. */ }
     }
 
     /// <summary>Schreibt ein XML-Dokument zurück (UTF-8, ohne Byte-Order-Markierung), für die Anpassung einer Datei.</summary>
