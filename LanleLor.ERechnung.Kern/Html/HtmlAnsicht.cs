@@ -769,9 +769,9 @@ public static partial class HtmlAnsicht
             // Control characters are removed except newline and tab, and a lone CR is dropped with
             // them. All five escaped characters are covered, so the result can stand between tags
             // as well as inside a double-quoted attribute, as Titel uses it.
-            var s2 = OhneSteuerzeichen(s);
-            for (var i = 0; i < s2.Length; i++) {
-                var z = s2[i];
+            var sauber = OhneSteuerzeichen(s);
+            for (var i = 0; i < sauber.Length; i++) {
+                var z = sauber[i];
                 switch (z) {
                     case '&': _sb.Append("&amp;"); break;
                     case '<': _sb.Append("&lt;"); break;

@@ -719,12 +719,12 @@ public static class CiiLeser
             foreach (XElement mk in this.zugriff.Elemente(prod, "ram:ApplicableProductCharacteristic"))
             {
                 string? name = this.zugriff.Text(mk, "ram:Description");
-                string? wert2 = this.zugriff.Text(mk, "ram:Value");
-                if (name is not null || wert2 is not null)
+                string? merkmalWert = this.zugriff.Text(mk, "ram:Value");
+                if (name is not null || merkmalWert is not null)
                 {
                     // A missing name or value becomes the empty string, as long as one of the two
                     // is present.
-                    p.Merkmale.Add(new Merkmal(name ?? string.Empty, wert2 ?? string.Empty));
+                    p.Merkmale.Add(new Merkmal(name ?? string.Empty, merkmalWert ?? string.Empty));
                 }
             }
 

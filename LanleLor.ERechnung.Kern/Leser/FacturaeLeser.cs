@@ -361,7 +361,7 @@ public static partial class FacturaeLeser
             XElement? natuerlich = _z.Element(e, "Individual");
             // LegalEntity wins when both are present, and address and contact are then taken from
             // it as well.
-            XElement? person2 = juristisch ?? natuerlich;
+            XElement? personenDaten = juristisch ?? natuerlich;
 
             if (juristisch is not null)
             {
@@ -374,12 +374,12 @@ public static partial class FacturaeLeser
                 p.Name = Verbinde(" ", _z.Text(natuerlich, "Name"), _z.Text(natuerlich, "FirstSurname"), _z.Text(natuerlich, "SecondSurname"));
             }
 
-            if (person2 is not null)
+            if (personenDaten is not null)
             {
                 // The overseas address is used only when the Spanish one is missing or has no
                 // filled field.
-                p.Anschrift = Anschrift(_z.Element(person2, "AddressInSpain")) ?? Anschrift(_z.Element(person2, "OverseasAddress"));
-                Kontakt(p, _z.Element(person2, "ContactDetails"), weitere);
+                p.Anschrift = Anschrift(_z.Element(personenDaten, "AddressInSpain")) ?? Anschrift(_z.Element(personenDaten, "OverseasAddress"));
+                Kontakt(p, _z.Element(personenDaten, "ContactDetails"), weitere);
             }
 
             p.Rechtsform = weitere.Count == 0 ? null : string.Join("; ", weitere);
@@ -1009,15 +1009,15 @@ public static partial class FacturaeLeser
             int n = 0;
             HashSet<string> arten = [];
             string? zweck = null;
-            foreach (XElement raten in plan)
+            foreach (XElement rate in plan)
             {
                 n++;
-                DateOnly? faellig = Datum(raten, "InstallmentDueDate");
+                DateOnly? faellig = Datum(rate, "InstallmentDueDate");
                 // Installments without a due date are ignored when looking for the earliest one.
                 // If none has a date, the due date becomes null.
                 if (faellig is { } f && (frueheste is null || f < frueheste)) frueheste = f;
-                decimal? betrag = _z.Dezimal(raten, "InstallmentAmount");
-                string? code = _z.Text(raten, "PaymentMeans");
+                decimal? betrag = _z.Dezimal(rate, "InstallmentAmount");
+                string? code = _z.Text(rate, "PaymentMeans");
                 (string grupp, string text) = FacturaeCodes.Zahlungsart(code);
                 // The payment means is taken from the first installment only. If that one has no
                 // code, the invoice keeps no payment means even when later installments have one.
@@ -1025,20 +1025,20 @@ public static partial class FacturaeLeser
                 if (code is not null) arten.Add(text);
                 // The first reconciliation reference of this plan is kept. Later installments do
                 // not overwrite it.
-                zweck ??= _z.Text(raten, "PaymentReconciliationReference");
+                zweck ??= _z.Text(rate, "PaymentReconciliationReference");
 
-                string plan1 = $"{n}. {(faellig is null ? "ohne Fälligkeit" : "fällig am " + Format.Datum(faellig.Value))}";
-                if (betrag is not null) plan1 += ": " + B(betrag.Value);
-                if (text.Length > 0) plan1 += " (" + text + ")";
-                plaene.Add(plan1);
+                string zeile = $"{n}. {(faellig is null ? "ohne Fälligkeit" : "fällig am " + Format.Datum(faellig.Value))}";
+                if (betrag is not null) zeile += ": " + B(betrag.Value);
+                if (text.Length > 0) zeile += " (" + text + ")";
+                plaene.Add(zeile);
 
                 // Konto für die Gutschrift (AccountToBeCredited) und Konto für die Lastschrift (AccountToBeDebited).
-                Konto(raten, "AccountToBeCredited", zusatz, false);
-                Konto(raten, "AccountToBeDebited", zusatz, true);
+                Konto(rate, "AccountToBeCredited", zusatz, false);
+                Konto(rate, "AccountToBeDebited", zusatz, true);
 
-                if (_z.Text(raten, "DebitReconciliationReference") is { } ref_) zusatz.Add("Lastschriftreferenz: " + ref_);
-                if (_z.Text(raten, "CollectionAdditionalInformation") is { } info) zusatz.Add(info);
-                _z.Markiere(_z.Element(raten, "RegulatoryReportingData"), true);
+                if (_z.Text(rate, "DebitReconciliationReference") is { } ref_) zusatz.Add("Lastschriftreferenz: " + ref_);
+                if (_z.Text(rate, "CollectionAdditionalInformation") is { } info) zusatz.Add(info);
+                _z.Markiere(_z.Element(rate, "RegulatoryReportingData"), true);
             }
             _re.Faelligkeit = frueheste;
             // A plan without any reference keeps the one read before (the invoice's own).
@@ -1074,9 +1074,9 @@ public static partial class FacturaeLeser
             else if (kontoWert is not null && !_re.Zahlung.Konten.Any(x => x.Iban == kontoWert))
                 _re.Zahlung.Konten.Add(new Bankkonto(kontoWert, null, bic));
 
-            string? bank2 = Verbinde(", ", bank is null ? null : "Bankcode " + bank, filiale is null ? null : "Filiale " + filiale,
+            string? bankText = Verbinde(", ", bank is null ? null : "Bankcode " + bank, filiale is null ? null : "Filiale " + filiale,
                 ad is null ? null : Verbinde(", ", ad.Zeile1, Verbinde(" ", ad.Plz, ad.Ort)));
-            if (bank2 is not null) zusatz.Add((lastschrift ? "Belastete Bank: " : "Bank: ") + bank2);
+            if (bankText is not null) zusatz.Add((lastschrift ? "Belastete Bank: " : "Bank: ") + bankText);
         }
 
         // ---------------------------------------------------------------- Zusatzangaben

@@ -334,13 +334,13 @@ public static class FatturaPaLeser
 
             // Die Stammdaten liegen in der ordentlichen Fassung unter DatiAnagrafici, in der vereinfachten
             // unter IdentificativiFiscali bzw. AltriDatiIdentificativi.
-            XElement bau = z.Element(e, "DatiAnagrafici") ?? z.Element(e, "IdentificativiFiscali") ?? e;
-            XElement anagrafik = z.Element(bau, "Anagrafica") ?? z.Element(e, "AltriDatiIdentificativi") ?? bau;
-            XElement? idiva = z.Element(bau, "IdFiscaleIVA");
+            XElement stamm = z.Element(e, "DatiAnagrafici") ?? z.Element(e, "IdentificativiFiscali") ?? e;
+            XElement anagrafik = z.Element(stamm, "Anagrafica") ?? z.Element(e, "AltriDatiIdentificativi") ?? stamm;
+            XElement? idiva = z.Element(stamm, "IdFiscaleIVA");
             string? iva = z.Text(idiva, "IdCodice");
             if (iva is not null)
                 p.UStIdNr = z.Text(idiva, "IdPaese") + iva;
-            p.Steuernummer = z.Text(bau, "CodiceFiscale");
+            p.Steuernummer = z.Text(stamm, "CodiceFiscale");
             string? denominazione = z.Text(anagrafik, "Denominazione");
             string? name = Verbinde(" ", z.Text(anagrafik, "Titolo"), z.Text(anagrafik, "Nome"), z.Text(anagrafik, "Cognome"));
             // A company name wins over the assembled personal name.
@@ -378,12 +378,12 @@ public static class FatturaPaLeser
             }
 
             // RiferimentoAmministrazione ist die Referenz der Verwaltung.
-            if (z.Text(e, "RiferimentoAmministrazione") is { } bs)
-                p.Kennungen.Add(new(bs, "Riferimento Amministrazione"));
+            if (z.Text(e, "RiferimentoAmministrazione") is { } referenz)
+                p.Kennungen.Add(new(referenz, "Riferimento Amministrazione"));
 
             // Steuerregime, Gesellschaftsdaten und Berufsverzeichnis bilden zusammen die Rechtsform-Zeile.
             List<string?> register = [];
-            if (z.Text(bau, "RegimeFiscale") is { } regime)
+            if (z.Text(stamm, "RegimeFiscale") is { } regime)
                 register.Add("Steuerregime: " + FatturaPaCodes.MitCode(regime, FatturaPaCodes.Regime));
             if (z.Element(e, "IscrizioneREA") is { } gesellschaft)
             {
@@ -401,11 +401,11 @@ public static class FatturaPaLeser
             }
 
             // AlboProfessionale, das Berufsverzeichnis bei reglementierten Berufen.
-            if (z.Text(bau, "AlboProfessionale") is { } albo)
+            if (z.Text(stamm, "AlboProfessionale") is { } albo)
             {
-                string? provinz = z.Text(bau, "ProvinciaAlbo");
-                string? nummer = z.Text(bau, "NumeroIscrizioneAlbo");
-                DateOnly? seit = Datum(z.Text(bau, "DataIscrizioneAlbo"));
+                string? provinz = z.Text(stamm, "ProvinciaAlbo");
+                string? nummer = z.Text(stamm, "NumeroIscrizioneAlbo");
+                DateOnly? seit = Datum(z.Text(stamm, "DataIscrizioneAlbo"));
                 register.Add("Berufsverzeichnis: " + Verbinde(", ",
                     albo, provinz, nummer is not null ? "Nr. " + nummer : null,
                     seit is { } s ? "seit " + Format.Datum(s) : null));
@@ -618,9 +618,9 @@ public static class FatturaPaLeser
                 // fixed Importo of 1 is then taken per unit, 3.00, and leaves 24. PrezzoTotale,
                 // when present, overrides the result but not the discount bases.
                 decimal grundpreis = Rund(p.Menge * p.Preis);
-                foreach (XElement os in z.Elemente(dl, "ScontoMaggiorazione"))
+                foreach (XElement sm in z.Elemente(dl, "ScontoMaggiorazione"))
                 {
-                    p.ZuAbschlaege.Add(ScontoMaggiorazione(os, ref grundpreis, p.Menge));
+                    p.ZuAbschlaege.Add(ScontoMaggiorazione(sm, ref grundpreis, p.Menge));
                 }
                 p.Betrag = gesamt ?? grundpreis;
 
@@ -989,10 +989,10 @@ public static class FatturaPaLeser
 
         private void Zahlung(XElement body, decimal ritenuta)
         {
-            Zahlung z2 = r.Zahlung;
+            Zahlung zahlung = r.Zahlung;
             List<Rate> raten = [];
             List<string> bedingungen = [];
-            List<string> nachfuelle = [];
+            List<string> weitereZeilen = [];
             List<string> verwendungen = [];
             // IBANs are compared case-insensitively once spaces are removed, so each account is
             // listed once. The first IBAN is kept even when it repeats.
@@ -1024,14 +1024,14 @@ public static class FatturaPaLeser
                     {
                         ersteIban ??= iban;
                         if (gesehen.Add(iban))
-                            z2.Konten.Add(new(iban, empfaenger, bic));
+                            zahlung.Konten.Add(new(iban, empfaenger, bic));
                     }
                     else if (empfaenger is not null)
-                        nachfuelle.Add(empfaenger);
+                        weitereZeilen.Add(empfaenger);
                     string? abi = z.Text(d, "ABI");
                     string? cab = z.Text(d, "CAB");
                     if (iban is null && (abi is not null || cab is not null))
-                        nachfuelle.Add(Verbinde(", ", abi is null ? null : "ABI " + abi, cab is null ? null : "CAB " + cab)!);
+                        weitereZeilen.Add(Verbinde(", ", abi is null ? null : "ABI " + abi, cab is null ? null : "CAB " + cab)!);
 
                     if (form is not null)
                     {
@@ -1044,34 +1044,34 @@ public static class FatturaPaLeser
 
                     DateOnly? wann = Datum(z.Text(d, "DataRiferimentoTerminiPagamento"));
                     if (z.Text(d, "GiorniTerminiPagamento") is { } tage)
-                        nachfuelle.Add("Zahlungsfrist " + tage + " Tage" + (wann is null ? "" : " ab " + Format.Datum(wann.Value)));
+                        weitereZeilen.Add("Zahlungsfrist " + tage + " Tage" + (wann is null ? "" : " ab " + Format.Datum(wann.Value)));
                     else if (wann is not null)
-                        nachfuelle.Add("Bezugsdatum der Zahlungsfrist " + Format.Datum(wann.Value));
+                        weitereZeilen.Add("Bezugsdatum der Zahlungsfrist " + Format.Datum(wann.Value));
 
                     decimal? skonto = z.Dezimal(d, "ScontoPagamentoAnticipato");
                     DateOnly? skontoBis = Datum(z.Text(d, "DataLimitePagamentoAnticipato"));
                     if (skonto is decimal sk)
-                        z2.Skonto.Add(Format.Betrag(sk, r.Waehrung) + " Skonto" +
+                        zahlung.Skonto.Add(Format.Betrag(sk, r.Waehrung) + " Skonto" +
                             (skontoBis is { } bis0 ? " bei Zahlung bis " + Format.Datum(bis0) : ""));
                     decimal? strafe = z.Dezimal(d, "PenalitaPagamentiRitardati");
                     DateOnly? strafeAb = Datum(z.Text(d, "DataDecorrenzaPenale"));
                     if (strafe is decimal straf)
-                        nachfuelle.Add("Verzugsstrafe " + Format.Betrag(straf, r.Waehrung) +
+                        weitereZeilen.Add("Verzugsstrafe " + Format.Betrag(straf, r.Waehrung) +
                             (strafeAb is { } bis ? " ab " + Format.Datum(bis) : ""));
 
                     string? name = Verbinde(" ", z.Text(d, "TitoloQuietanzante"), z.Text(d, "NomeQuietanzante"), z.Text(d, "CognomeQuietanzante"));
                     string? steuer = z.Text(d, "CFQuietanzante");
                     string? behoerde = z.Text(d, "CodUfficioPostale");
                     if (name is not null || steuer is not null)
-                        nachfuelle.Add("Quittierender: " + Verbinde(", ", name, steuer));
+                        weitereZeilen.Add("Quittierender: " + Verbinde(", ", name, steuer));
                     if (behoerde is not null)
-                        nachfuelle.Add("Postamt " + behoerde);
+                        weitereZeilen.Add("Postamt " + behoerde);
                 }
             }
 
-            z2.ArtCode = erster is null ? null : FatturaPaCodes.Zahlungsart(erster, ersteIban);
-            z2.ArtText = modalitaten.Count == 0 ? null : string.Join(", ", modalitaten);
-            z2.Verwendungszweck = verwendungen.Count == 0 ? null : string.Join(", ", verwendungen);
+            zahlung.ArtCode = erster is null ? null : FatturaPaCodes.Zahlungsart(erster, ersteIban);
+            zahlung.ArtText = modalitaten.Count == 0 ? null : string.Join(", ", modalitaten);
+            zahlung.Verwendungszweck = verwendungen.Count == 0 ? null : string.Join(", ", verwendungen);
             // The earliest due date of all rates. It stays null when no rate has a readable date.
             r.Faelligkeit = raten.Where(x => x.Faellig is not null).Select(x => x.Faellig).Min();
 
@@ -1101,8 +1101,8 @@ public static class FatturaPaLeser
                             x.Faellig is { } f ? "fällig am " + Format.Datum(f) : null,
                             form is not null ? "(" + form + ")" : null));
                 }
-            teile.AddRange(nachfuelle);
-            z2.Bedingungen = teile.Count == 0 ? null : string.Join("\n", teile);
+            teile.AddRange(weitereZeilen);
+            zahlung.Bedingungen = teile.Count == 0 ? null : string.Join("\n", teile);
 
             // Der Zahlbetrag: die Summe der Raten oder, ohne Beträge, der Gesamtbetrag abzüglich dessen, was
             // der Auftraggeber einbehält. Eine Differenz zum Gesamtbetrag wird als Einbehalt erklärt, wenn sie zu

@@ -1273,8 +1273,8 @@ public static class KsefLeser
 			if (skonto != null)
 			{
 				string? hoehe = xml.Text(skonto, "f:WysokoscSkonta");
-				string? bedingungen2 = xml.Text(skonto, "f:WarunkiSkonta");
-				string? skontoAngabe = Verbinde("; ", hoehe, bedingungen2 == null ? null : "Bedingungen: " + bedingungen2);
+				string? skontoBedingungen = xml.Text(skonto, "f:WarunkiSkonta");
+				string? skontoAngabe = Verbinde("; ", hoehe, skontoBedingungen == null ? null : "Bedingungen: " + skontoBedingungen);
 				if (skontoAngabe != null)
 				{
 					zahlung.Skonto.Add(skontoAngabe);
