@@ -1219,7 +1219,7 @@ public static partial class FacturaeLeser
         private void Abtretung(XElement? f)
         {
             if (f is null) return;
-            if (_z.Element(f, "Assignee") is { } ze) _re.Zahlungsempfaenger = Partei(ze, null);
+            if (_z.Element(f, "Assignee") is { } zessionar) _re.Zahlungsempfaenger = Partei(zessionar, null);
 
             string? text = _z.Text(f, "FactoringAssignmentClauses");
             Hinweis("Die Forderung wurde abgetreten"

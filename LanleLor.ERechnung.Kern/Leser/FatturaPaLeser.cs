@@ -55,12 +55,12 @@ public static class FatturaPaLeser
         if (kopf is not null || rechnungen.Count > 0)
         {
             // Der Header wird in einem eigenen Dokument eingelesen.
-            XmlZugriff lesen = new(new XDocument(Huelle(wurzel, kopf is null ? null : Lokal(kopf))), KeinePraefixe);
+            XmlZugriff kopfZugriff = new(new XDocument(Huelle(wurzel, kopf is null ? null : Lokal(kopf))), KeinePraefixe);
             // A separate Zustand is used so that header notes and reader messages are gathered
             // once and then copied into every invoice.
-            new Zustand(lesen, kopfTeil, vereinfacht).KopfTeil();
-            kopfMeldungen = lesen.Meldungen;
-            kopfNichtGelesen = lesen.NichtGelesen();
+            new Zustand(kopfZugriff, kopfTeil, vereinfacht).KopfTeil();
+            kopfMeldungen = kopfZugriff.Meldungen;
+            kopfNichtGelesen = kopfZugriff.NichtGelesen();
         }
         List<Rechnung> ergebnis = [];
         foreach (XElement body in rechnungen)

@@ -85,9 +85,9 @@ public static partial class UblLeser
                 // the text is trimmed. Singleline lets the text span several lines. A note without
                 // a leading #topic#, or with other characters between the signs, is kept whole
                 // without a topic.
-                var steht = ThemaRegex().Match(roh);
-                rechnung.Hinweise.Add(steht.Success
-                    ? new Hinweistext(steht.Groups[2].Value.Trim(), steht.Groups[1].Value)
+                var treffer = ThemaRegex().Match(roh);
+                rechnung.Hinweise.Add(treffer.Success
+                    ? new Hinweistext(treffer.Groups[2].Value.Trim(), treffer.Groups[1].Value)
                     : new Hinweistext(roh));
             }
 
